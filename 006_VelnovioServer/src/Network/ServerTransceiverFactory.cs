@@ -1,0 +1,28 @@
+using Ninject;
+using Velnovio.Logging;
+using Velnovio.Network;
+using System;
+
+namespace Velnovio.Server.Network
+{
+    public class ServerTransceiverFactory : IServerTransceiverFactory
+    {
+        /// <summary>
+        /// Each call builds a new Ninject kernel, so transceivers share no bindings or singletons.
+        /// </summary>
+        public IServerTransceiver CreateServerTransceiver(string serverName)
+        {
+            try
+            {
+                StandardKernel kernel = new StandardKernel(new NetworkModule(), new LoggerModule(), new ServerNetworkModule());
+                IServerTransceiver st = kernel.Get<IServerTransceiver>();
+                (st as ServerTransceiver).ServerName = serverName;
+                return st;
+            }
+            catch (Exception)
+            {
+                throw;
+            }
+        }
+    }
+}
