@@ -141,7 +141,8 @@ namespace Velnovio.Math
 
             using (Matrix myMatrix = new Matrix())
             {
-                myMatrix.RotateAt((angle), center);
+                // Matrix.RotateAt takes degrees, while angle is in radians.
+                myMatrix.RotateAt((float)(angle * 180.0 / System.Math.PI), center);
                 myMatrix.TransformPoints(points);
             }
 
