@@ -343,6 +343,7 @@ namespace Velnovio.Server
                     // With no handler for 32408, the same type is sent back to the sender as the
                     // login-failed reply.
                     msg = new ServerMessage(networkTime, 250, 32408);
+                    msg.Payload = "No login handler in application domain " + _name + ".";
                     msg.TargetId = message.SourceId;
                     AddOutgoingMessage(msg);
                 }

@@ -141,7 +141,7 @@ namespace Velnovio.Server
             }
 
             // calculate the timer interval; this determines how quick responses to incoming packets will be processed
-            _packetTimerInterval = Convert.ToInt32(Math.Round((1.0 / (double)_frameRate) * 1000.0, MidpointRounding.AwayFromZero));
+            _packetTimerInterval = Convert.ToInt32(System.Math.Round((1.0 / (double)_frameRate) * 1000.0, MidpointRounding.AwayFromZero));
 
             _clientTransceiver = _serverTransceiverFactory.CreateServerTransceiver(ServerName);
 
@@ -445,7 +445,7 @@ namespace Velnovio.Server
                 return false;
             }
 
-            if (channel.State != ChannelState.Connected)
+            if (channel.State != ChannelState.LoginRequest)
             {
                 errorMessage = "Client  " + clientName + " has wrong state for logging in! state=" + channel.State;
                 _logger.Warn(errorMessage);

@@ -127,7 +127,7 @@ namespace Velnovio.Server.DataStructures
             // covered, not only the centre.
             Vector2F check = line.GetPoint(distanceTraveled + height);
 
-            // Sample points along the path are one object height apart in the minor axis.
+            // Sample points along the path are one object height apart on the major axis.
             List<Vector2F> nodes = BresenhamLine(origin, check, subHeight);
 
             float[] xs = { size.TopLeft.X, size.TopRight.X, size.BottomLeft.X, size.BottomRight.X };
@@ -139,7 +139,7 @@ namespace Velnovio.Server.DataStructures
             float maxY = GetMax(ys);
 
             float width = (maxX - minX) * 2;
-            float h = minX - maxY;
+            float h = maxY - minY;
 
             // The outline is moved to each sample point in turn, so on return it sits at the last
             // point, not at origin.
@@ -213,8 +213,8 @@ namespace Velnovio.Server.DataStructures
         #region Bresenham Line : Please use sparingly, only for use in Collisions
 
         /// <summary>
-        /// Walks from vector1 to vector2 one unit at a time along the major axis and steps the
-        /// minor axis by step; steep lines swap axes so that x is always the major axis.
+        /// Walks from vector1 to vector2 in steps of step along the major axis and steps the minor
+        /// axis by step; steep lines swap axes so that x is always the major axis.
         /// </summary>
         private List<Vector2F> BresenhamLine(Vector2F vector1, Vector2F vector2, float step)
         {
@@ -252,9 +252,9 @@ namespace Velnovio.Server.DataStructures
             if (y1 < y2) ystep = step;
             else ystep = -step;
 
-            // Whole-unit steps from x1; a fractional end beyond the last whole step is not
-            // sampled, and a zero-length line gives one point.
-            for (float x = x1; x <= x2; x++)
+            // Steps of step from x1; an end short of a whole step is not sampled, and a
+            // zero-length line gives one point.
+            for (float x = x1; x <= x2; x += step)
             {
                 if (steep) nodes.Add(new Vector2F(y, x));
                 else nodes.Add(new Vector2F(x, y));

@@ -391,7 +391,7 @@ namespace Velnovio.Server.DataStructures {
 									ret.Add(g.StateObject);
 							}
 
-							break;
+							continue;
 						}
 
 						if (subnode.Boundaries.IntersectsWith(areaOfInterest)) {

@@ -2,11 +2,6 @@ using System.Net.Sockets;
 using Lidgren.Network;
 using Velnovio.Network;
 using System.Net;
-using Velnovio.Network.RPC;
-using Velnovio.Server.Game;
-using Velnovio.Common.Network;
-using Velnovio.Network.MessageTypes;
-using Velnovio.Server.Collections;
 
 namespace Velnovio.Server.Network
 {

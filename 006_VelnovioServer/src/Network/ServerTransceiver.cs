@@ -124,7 +124,7 @@ namespace Velnovio.Server.Network
             if (frameRate > 0) _frameRate = frameRate;
             // Interval is the frame length in milliseconds, rounded half away from zero; with the
             // default 300 frames this is 1000/300 = 3.33, so 3 ms.
-            _packetTimerInterval = Convert.ToInt32(Math.Round(((1D / Convert.ToDouble(_frameRate)) * 1000D), MidpointRounding.AwayFromZero));
+            _packetTimerInterval = Convert.ToInt32(System.Math.Round(((1D / Convert.ToDouble(_frameRate)) * 1000D), MidpointRounding.AwayFromZero));
 
             // The check comes after the frame rate is stored but before anything is connected, so
             // a missing name leaves both servers stopped.
@@ -154,7 +154,7 @@ namespace Velnovio.Server.Network
         public void StartUdp(string serverIp, int port, int timeout, int frameRate)
         {
             if (frameRate > 0) _frameRate = frameRate;
-            _packetTimerInterval = Convert.ToInt32(Math.Round(((1D / Convert.ToDouble(_frameRate)) * 1000D), MidpointRounding.AwayFromZero));
+            _packetTimerInterval = Convert.ToInt32(System.Math.Round(((1D / Convert.ToDouble(_frameRate)) * 1000D), MidpointRounding.AwayFromZero));
 
             if (string.IsNullOrWhiteSpace(_serverName))
                 throw new Exception("ServerName was not set in Server Transceiver.  ServerName is required for this object.");
@@ -456,7 +456,7 @@ namespace Velnovio.Server.Network
                 }
             }
 
-            return Math.Max(tcpReceive, udpReceive);
+            return System.Math.Max(tcpReceive, udpReceive);
         }
 
         #endregion Link Dead
