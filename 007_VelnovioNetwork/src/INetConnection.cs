@@ -15,7 +15,7 @@ namespace Velnovio.Network
         string ConnectionID { get; }
         bool IsUdp { get; }
         /// <summary>
-        /// DateTime ticks of the last data read from the connection; 0 before any.
+        /// DateTime ticks of the last data read from the connection, or of its opening before any.
         /// </summary>
         long LastReceivedTime { get; }
         void Approve();

@@ -39,6 +39,7 @@ namespace Velnovio.Network
             _socket.NoDelay = true;
             _remoteEndPoint = (IPEndPoint)socket.RemoteEndPoint;
             _messages = messages;
+            _lastReceivedTime = DateTime.Now.Ticks;
         }
 
         public void Start()

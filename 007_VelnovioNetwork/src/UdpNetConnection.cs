@@ -25,6 +25,7 @@ namespace Velnovio.Network
         private UdpNetConnection(NetConnection connection)
         {
             _connection = connection;
+            _lastReceivedTime = DateTime.Now.Ticks;
         }
 
         public static UdpNetConnection For(NetConnection connection)
