@@ -33,11 +33,23 @@ namespace Velnovio.Network
         }
 
         /// <summary>
-        /// Turns a message read from a Lidgren peer into a NetMessage: a connection that reached
-        /// Connected or Disconnected gives Connect or Disconnect (with the reason as text), and
-        /// data marks its connection as just heard from.
+        /// Reads the next message of a Lidgren peer as a NetMessage, null when none is waiting.
         /// </summary>
-        public static INetMessage FromIncoming(NetIncomingMessage incoming)
+        public static INetMessage Read(NetPeer peer)
+        {
+            NetIncomingMessage incoming = peer.ReadMessage();
+            if (incoming == null) return null;
+
+            INetMessage message = FromIncoming(incoming);
+            peer.Recycle(incoming);
+            return message;
+        }
+
+        /// <summary>
+        /// A connection that reached Connected or Disconnected gives Connect or Disconnect (with
+        /// the reason as text), and data marks its connection as just heard from.
+        /// </summary>
+        private static INetMessage FromIncoming(NetIncomingMessage incoming)
         {
             UdpNetConnection sender = incoming.SenderConnection == null ? null : UdpNetConnection.For(incoming.SenderConnection);
 

@@ -34,14 +34,7 @@ namespace Velnovio.Network
 
         public INetMessage ReadMessage()
         {
-            if (_server == null) return null;
-
-            NetIncomingMessage incoming = _server.ReadMessage();
-            if (incoming == null) return null;
-
-            INetMessage message = NetMessage.FromIncoming(incoming);
-            _server.Recycle(incoming);
-            return message;
+            return _server == null ? null : NetMessage.Read(_server);
         }
     }
 }

@@ -321,14 +321,7 @@ namespace Velnovio.Client.Network
             }
 
             NetClient udpClient = _udpClient;
-            if (udpClient == null) return null;
-
-            NetIncomingMessage incoming = udpClient.ReadMessage();
-            if (incoming == null) return null;
-
-            INetMessage udpMessage = NetMessage.FromIncoming(incoming);
-            udpClient.Recycle(incoming);
-            return udpMessage;
+            return udpClient == null ? null : NetMessage.Read(udpClient);
         }
 
         /// <summary>

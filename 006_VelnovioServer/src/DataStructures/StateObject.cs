@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Velnovio.Math;
 
 namespace Velnovio.Server.DataStructures
@@ -74,10 +75,10 @@ namespace Velnovio.Server.DataStructures
 
             float[] xs = { _size2D.TopLeft.X, _size2D.TopRight.X, _size2D.BottomLeft.X, _size2D.BottomRight.X };
             float[] ys = { _size2D.TopLeft.Y, _size2D.TopRight.Y, _size2D.BottomLeft.Y, _size2D.BottomRight.Y };
-            float left = System.Math.Min(System.Math.Min(xs[0], xs[1]), System.Math.Min(xs[2], xs[3]));
-            float right = System.Math.Max(System.Math.Max(xs[0], xs[1]), System.Math.Max(xs[2], xs[3]));
-            float bottom = System.Math.Min(System.Math.Min(ys[0], ys[1]), System.Math.Min(ys[2], ys[3]));
-            float top = System.Math.Max(System.Math.Max(ys[0], ys[1]), System.Math.Max(ys[2], ys[3]));
+            float left = xs.Min();
+            float right = xs.Max();
+            float bottom = ys.Min();
+            float top = ys.Max();
 
             int columns = (int)System.Math.Ceiling((right - left) / minWidth);
             int rows = (int)System.Math.Ceiling((top - bottom) / minHeight);
