@@ -387,7 +387,7 @@ namespace Velnovio.Server
             }
             finally
             {
-                if (_packetProcessTimer != null)
+                if (!_stopped && _packetProcessTimer != null)
                     _packetProcessTimer.Change(_packetTimerInterval, Timeout.Infinite);
             }
         }

@@ -131,7 +131,7 @@ namespace Velnovio.Tests
         {
             using (TestServer server = new TestServer(true))
             {
-                GameNetwork client = LogIn(server, "player");
+                GameNetwork client = server.LogIn("player");
 
                 client.SendApplicationDomainRequest(1);
                 Assert.NotNull(TestServer.WaitFor(client, (short)MessageTypes32.ApplicationDomainJoined));
@@ -150,7 +150,7 @@ namespace Velnovio.Tests
         {
             using (TestServer server = new TestServer(true))
             {
-                GameNetwork client = LogIn(server, "alice");
+                GameNetwork client = server.LogIn("alice");
                 client.SendCharacterListRequest();
 
                 ClientNetMessage reply = TestServer.WaitFor(client, 0);
@@ -169,7 +169,7 @@ namespace Velnovio.Tests
                 // link dead, and a link-dead player is replaced; connecting the newcomer first
                 // keeps that pass away from the player already playing.
                 GameNetwork second = server.Connect();
-                GameNetwork first = LogIn(server, "bob");
+                GameNetwork first = server.LogIn("bob");
                 second.Login("bob", TestHandler.Password);
 
                 ClientNetMessage disconnected = TestServer.WaitFor(second, (short)MessageTypes32.SessionDisconnected);
@@ -275,20 +275,6 @@ namespace Velnovio.Tests
                     udp.Shutdown("Test over.");
                 }
             }
-        }
-
-        /// <summary>
-        /// A client logged in through the handlers, its UDP join done.
-        /// </summary>
-        private static GameNetwork LogIn(TestServer server, string userName)
-        {
-            GameNetwork client = server.Connect();
-            client.Login(userName, TestHandler.Password);
-            ClientNetMessage success = TestServer.WaitFor(client, (short)MessageTypes32.JoinPendUDPGroup);
-            Assert.NotNull(success);
-            Assert.Equal("Login succeeded", success.Data);
-            Assert.True(TestServer.Eventually(() => client.ClientTransceiver.UdpChannel != null && client.ClientTransceiver.UdpChannel.SessionId == client.SessionId));
-            return client;
         }
 
         /// <summary>

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -210,7 +212,7 @@ namespace Velnovio.Tests
 
     /// <summary>
     /// A started VelnovioServer: the domain tick (entity updates, handler plug-ins, the built-in
-    /// domain request and disconnect), and the server's statistics.
+    /// domain request and a client leaving), the server's statistics, and stopping it.
     /// </summary>
     public class DomainTickServerTests
     {
@@ -307,27 +309,43 @@ namespace Velnovio.Tests
         }
 
         [Fact]
-        public void DisconnectRemovesThePlayerAndTellsTheOthersOfItsType()
+        public void AClientThatLeavesIsRemovedFromItsDomainAndTheOthersOfItsTypeAreTold()
         {
-            using (TestServer server = new TestServer(false))
+            using (TestServer server = new TestServer(true))
             {
-                GameNetwork a = server.Connect();
-                GameNetwork b = server.Connect();
-                TickEntity playerA = new TickEntity(a.SessionId, 1, 20, 100, 100);
-                TickEntity playerB = new TickEntity(b.SessionId, 2, 20, 200, 200);
+                GameNetwork alice = server.LogIn("alice");
+                GameNetwork dave = server.LogIn("dave");
+                foreach (GameNetwork client in new[] { alice, dave })
+                {
+                    client.SendApplicationDomainRequest(1);
+                    Assert.NotNull(TestServer.WaitFor(client, (short)MessageTypes32.ApplicationDomainJoined));
+                }
+                TickEntity playerA = new TickEntity(alice.SessionId, 1, 20, 100, 100);
+                TickEntity playerD = new TickEntity(dave.SessionId, 2, 20, 200, 200);
                 server.Domain.AddStateObject(playerA);
-                server.Domain.AddStateObject(playerB);
+                server.Domain.AddStateObject(playerD);
 
-                Send(server.Domain, 250, 32412, new ClientInfo("a", a.SessionId, 0, 1));
+                alice.Stop();
 
-                ClientNetMessage notice = TestServer.WaitFor(b, 32413);
+                ClientNetMessage notice = TestServer.WaitFor(dave, 32413);
                 Assert.NotNull(notice);
                 ClientDisconnectInfo info = Assert.IsType<ClientDisconnectInfo>(notice.Data);
                 Assert.Equal(1, info.StateObjectId);
                 Assert.Equal((byte)20, info.StateObjectType);
                 Assert.Null(server.Domain.GetStateObject(1, 20));
-                Assert.Same(playerB, server.Domain.GetStateObject(2, 20));
-                Assert.Null(TestServer.WaitFor(a, 32413, 1000));
+                Assert.Same(playerD, server.Domain.GetStateObject(2, 20));
+            }
+        }
+
+        [Fact]
+        public void StoppingWhileAClientSendsLeavesNoUnhandledException()
+        {
+            string program = Path.Combine(Path.GetDirectoryName(new Uri(typeof(TestServer).Assembly.CodeBase).LocalPath), "Velnovio.Tests.ServerStop.exe");
+            using (Process process = Process.Start(new ProcessStartInfo(program) { UseShellExecute = false, RedirectStandardError = true }))
+            {
+                string errors = process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                Assert.True(process.ExitCode == 0, errors);
             }
         }
 

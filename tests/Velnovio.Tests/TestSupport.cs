@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Threading;
 using Velnovio.Client.Network;
 using Velnovio.Logging;
+using Velnovio.Network;
 using Velnovio.PC.Client;
 using Velnovio.Server;
 using Velnovio.Server.DataStructures;
@@ -56,6 +57,20 @@ namespace Velnovio.Tests
             network.Start("127.0.0.1", TcpPort, UdpPort, 5, 100);
             _clients.Add(network);
             return network;
+        }
+
+        /// <summary>
+        /// A client logged in through the handlers, its UDP join done.
+        /// </summary>
+        public GameNetwork LogIn(string userName)
+        {
+            GameNetwork client = Connect();
+            client.Login(userName, TestHandler.Password);
+            ClientNetMessage success = TestServer.WaitFor(client, (short)MessageTypes32.JoinPendUDPGroup);
+            Assert.NotNull(success);
+            Assert.Equal("Login succeeded", success.Data);
+            Assert.True(TestServer.Eventually(() => client.ClientTransceiver.UdpChannel != null && client.ClientTransceiver.UdpChannel.SessionId == client.SessionId));
+            return client;
         }
 
         /// <summary>

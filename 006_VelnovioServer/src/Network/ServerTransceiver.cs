@@ -600,7 +600,7 @@ namespace Velnovio.Server.Network
                     // -1 means the sender has no session, so there is nothing to remove.
                     int sessionId = GetSessionIDFromEndPoint(tmpSender);
                     if (sessionId > -1)
-                        RemoveClient(sessionId, string.Empty);
+                        ReportLoggedOut(sessionId, string.Empty);
                     break;
             }
         }
@@ -1040,13 +1040,21 @@ namespace Velnovio.Server.Network
             // is removed.
             foreach (int sessionId in lost)
             {
-                Client c = GetClient(sessionId);
-                ClientInfo cInfo = new ClientInfo(c.UserName, c.SessionId, c.AccountId, c.ApplicationDomainId);
-                RemoveClient(sessionId, "Linkdead");
-                _logger.Info("Client was disconnected. SessionID: " + sessionId);
-                ServerMessage msg = new ServerMessage((float)Lidgren.Network.NetTime.Now, (byte)PacketClass.ClassSystem, (short)SystemOps.OpLogoutResponse, cInfo);
-                _messageQueue.Enqueue(msg);
+                ReportLoggedOut(sessionId, "Linkdead");
             }
+        }
+
+        /// <summary>
+        /// Removes the session and queues a 32412 logout message with its client info for the game.
+        /// </summary>
+        private void ReportLoggedOut(int sessionId, string reason)
+        {
+            Client c = GetClient(sessionId);
+            ClientInfo cInfo = new ClientInfo(c.UserName, c.SessionId, c.AccountId, c.ApplicationDomainId);
+            RemoveClient(sessionId, reason);
+            _logger.Info("Client was disconnected. SessionID: " + sessionId);
+            ServerMessage msg = new ServerMessage((float)Lidgren.Network.NetTime.Now, (byte)PacketClass.ClassSystem, (short)SystemOps.OpLogoutResponse, cInfo);
+            _messageQueue.Enqueue(msg);
         }
 
         /// <summary>
