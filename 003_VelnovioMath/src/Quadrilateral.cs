@@ -6,7 +6,7 @@ namespace Velnovio.Math
     /// <summary>
     /// Corners are reordered on construction so the Top pair has the larger Y and the Right pair
     /// the larger X. Width, Height, IsRectangle and the saved points are set only by the
-    /// constructors, not by corner setters or Rotate.
+    /// constructors, not by corner setters or Rotate; CenterOnVector moves the saved points.
     /// </summary>
     public class Quadrilateral
     {
@@ -170,7 +170,6 @@ namespace Velnovio.Math
         /// <param name="center">Vector to center on</param>
         public void CenterOnVector(Vector2F center)
         {
-            ResetToOrigin();
             Vector2F delta = this.Center;
 
             _topLeft = center + (_topLeft - delta);
@@ -178,7 +177,10 @@ namespace Velnovio.Math
             _bottomRight = center + (_bottomRight - delta);
             _bottomLeft = center + (_bottomLeft - delta);
 
-            SaveOriginalPoints();
+            // The saved unrotated points move by the same offset, so ResetToOrigin still undoes
+            // only the rotation.
+            for (int i = 0; i < _originalPoints.Length; i++)
+                _originalPoints[i] = new PointF(center.X + (_originalPoints[i].X - delta.X), center.Y + (_originalPoints[i].Y - delta.Y));
         }
 
         /// <summary>
@@ -244,7 +246,9 @@ namespace Velnovio.Math
             if (CheckLineIntersect(quadrilateral.TopLeft, quadrilateral.TopRight) ||
                     CheckLineIntersect(quadrilateral.TopLeft, quadrilateral.BottomLeft) ||
                     CheckLineIntersect(quadrilateral.BottomLeft, quadrilateral.BottomRight) ||
-                    CheckLineIntersect(quadrilateral.TopRight, quadrilateral.BottomRight))
+                    CheckLineIntersect(quadrilateral.TopRight, quadrilateral.BottomRight) ||
+                    // One shape wholly inside the other crosses no edge.
+                    Contains(quadrilateral) || quadrilateral.Contains(this))
                 return true;
 
             return false;

@@ -30,6 +30,9 @@ namespace Velnovio.PC.Client
 
         private Timer _packetProcessTimer;
 
+        // Held while Stop disposes the packet timer or a tick stops or re-arms it.
+        private object _timerSync = new object();
+
         private IClientTransceiverFactory _clientTransceiverFactory;
 
         //This is the queue that will hold the messages received from the server
@@ -121,12 +124,13 @@ namespace Velnovio.PC.Client
 
         public virtual void SwitchServer(string host, int port, short applicationDomainId, string newAppName)
         {
-            // Set before the switch so that the disconnect it triggers is not reported. This flag
-            // is never cleared in this class.
+            // Set for the switch so that the disconnect it triggers is not reported; a later
+            // disconnect is.
             _isSwitchingServer = true;
             _clientTransceiver.AppName = newAppName;
             // Passes the current TCP token so the new server can take over the session.
             _clientTransceiver.SwitchServer(host, port, applicationDomainId, _clientTransceiver.TcpChannel.Token, true, false);
+            _isSwitchingServer = false;
         }
 
         /// <summary>
@@ -196,6 +200,12 @@ namespace Velnovio.PC.Client
         public void Stop()
         {
             _clientTransceiver.Stop();
+            // Start makes a new timer.
+            lock (_timerSync)
+            {
+                if (_packetProcessTimer != null) _packetProcessTimer.Dispose();
+                _packetProcessTimer = null;
+            }
         }
 
         public void Update()
@@ -274,8 +284,12 @@ namespace Velnovio.PC.Client
 
         private void PacketTimerProcess(object sender)
         {
-            //Stop the timer
-            _packetProcessTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            //Stop the timer, unless Stop has disposed it
+            lock (_timerSync)
+            {
+                if (_packetProcessTimer == null) return;
+                _packetProcessTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            }
 
             _clientTransceiver.Update();
 
@@ -369,8 +383,11 @@ namespace Velnovio.PC.Client
             }
 
             // Re-armed only while a timer exists, with the interval Start computed.
-            if (_packetProcessTimer != null)
-                _packetProcessTimer.Change(_packetTimerInterval, Timeout.Infinite);
+            lock (_timerSync)
+            {
+                if (_packetProcessTimer != null)
+                    _packetProcessTimer.Change(_packetTimerInterval, Timeout.Infinite);
+            }
         }
 
         private void StartUDPConnection()

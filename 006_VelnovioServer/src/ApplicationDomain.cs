@@ -24,6 +24,8 @@ namespace Velnovio.Server
         // # times the state processor has logged
         private int _timeslogged = 0;
         private bool _stopped = false;
+        // Held while the timer is disposed or re-armed, so a tick never re-arms a disposed timer.
+        private object _timerLock = new object();
         private ILogger _logger;
         private StateDB2D _stateDB;
         private System.Threading.Timer _processTimer;
@@ -384,12 +386,15 @@ namespace Velnovio.Server
 
         public void Stop()
         {
-            _stopped = true;
-            // Disarming first keeps the timer from firing again while it is disposed.
-            if (_processTimer != null)
+            lock (_timerLock)
             {
-                _processTimer.Change(-1, -1);
-                _processTimer.Dispose();
+                _stopped = true;
+                // Disarming first keeps the timer from firing again while it is disposed.
+                if (_processTimer != null)
+                {
+                    _processTimer.Change(-1, -1);
+                    _processTimer.Dispose();
+                }
             }
         }
 
@@ -398,8 +403,8 @@ namespace Velnovio.Server
             _logger.Info("Starting " + _name + " State Processor!");
 
             // Any earlier timer is disarmed and disposed, so repeated Start calls never run two
-            // tick loops.
-            if (_processTimer != null)
+            // tick loops; after Stop it is disposed already.
+            if (!_stopped && _processTimer != null)
             {
                 _processTimer.Change(-1, -1);
                 _processTimer.Dispose();
@@ -416,17 +421,24 @@ namespace Velnovio.Server
         private void RunProcess(object ent)
         {
             StateDynamicEntity entt = ent as StateDynamicEntity;
+            List<ServerMessage> itemData = null;
 
-            
-            entt.Initialize();
-            List<ServerMessage> itemData = entt.Update(this, _logger);
+            try
+            {
+                entt.Initialize();
+                itemData = entt.Update(this, _logger);
+            }
+            catch (Exception ex)
+            {
+                _logger.Error("ApplicationDomain.RunProcess for " + Name, ex);
+            }
 
             lock (_workerLocker)
             {
                 // Every worker must reach this decrement and pulse, or the tick thread stays in
                 // its wait loop. Results are merged under the same lock the tick thread waits on.
                 _runningWorkers--;
-                if (itemData.Count > 0) _messages.AddRange(itemData);
+                if (itemData != null && itemData.Count > 0) _messages.AddRange(itemData);
                 Monitor.Pulse(_workerLocker);
             }
 
@@ -474,7 +486,10 @@ namespace Velnovio.Server
             finally
             {
                 // reset the timer if we haven't been stopped.
-                if (!_stopped && _processTimer != null) _processTimer.Change(_processInterval, -1);
+                lock (_timerLock)
+                {
+                    if (!_stopped && _processTimer != null) _processTimer.Change(_processInterval, -1);
+                }
             }
         }
 

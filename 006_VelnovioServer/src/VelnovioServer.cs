@@ -79,6 +79,9 @@ namespace Velnovio.Server
 
         private ILogger _logger;
         private bool _stopped = false;
+        // Held while the packet timer is disposed or re-armed, so a tick never re-arms a disposed
+        // timer.
+        private object _timerLock = new object();
         private int _frameRate = 300;
         private int _packetTimerInterval = 10;
         private Timer _packetProcessTimer;
@@ -155,13 +158,14 @@ namespace Velnovio.Server
                 appDomain.Start();
             }
 
-            // finally start the timer
-            if (_packetProcessTimer != null)
+            // finally start the timer; after StopServer the old one is disposed already
+            if (!_stopped && _packetProcessTimer != null)
             {
                 _packetProcessTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 _packetProcessTimer.Dispose();
             }
 
+            _stopped = false;
             _packetProcessTimer = new Timer(PacketTimerProcess, null, _packetTimerInterval, Timeout.Infinite);
         }
 
@@ -170,11 +174,14 @@ namespace Velnovio.Server
         /// </summary>
         public void StopServer()
         {
-            _stopped = true;
-            if (_packetProcessTimer != null)
+            lock (_timerLock)
             {
-                _packetProcessTimer.Change(Timeout.Infinite, Timeout.Infinite);
-                _packetProcessTimer.Dispose();
+                _stopped = true;
+                if (_packetProcessTimer != null)
+                {
+                    _packetProcessTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                    _packetProcessTimer.Dispose();
+                }
             }
 
             foreach (ApplicationDomain appDomain in _applicationDomains.Values)
@@ -182,9 +189,9 @@ namespace Velnovio.Server
                 appDomain.Stop();
             }
 
-            _clientTransceiver.Stop();
+            if (_clientTransceiver != null)
+                _clientTransceiver.Stop();
             _applicationDomains.Clear();
-            _applicationDomains = null;
         }
 
         /// <summary>
@@ -281,7 +288,8 @@ namespace Velnovio.Server
                     }
 
                     Client remoteClient = _clientTransceiver.GetClient(incomingPacket.SourceID) as Client;
-                    INetChannel channel = incomingPacket.IsUDP ? remoteClient.UdpChannel : remoteClient.TcpChannel;
+                    // A client removed since its packet came in has no channel, so its packet is dropped.
+                    INetChannel channel = remoteClient == null ? null : incomingPacket.IsUDP ? remoteClient.UdpChannel : remoteClient.TcpChannel;
 
                     if (channel != null)
                     {
@@ -387,8 +395,11 @@ namespace Velnovio.Server
             }
             finally
             {
-                if (!_stopped && _packetProcessTimer != null)
-                    _packetProcessTimer.Change(_packetTimerInterval, Timeout.Infinite);
+                lock (_timerLock)
+                {
+                    if (!_stopped && _packetProcessTimer != null)
+                        _packetProcessTimer.Change(_packetTimerInterval, Timeout.Infinite);
+                }
             }
         }
 

@@ -185,14 +185,16 @@ namespace Velnovio.Tests
         }
 
         [Fact]
-        public void StoppedServerIsReportedAsLostConnection()
+        public void StoppedServerIsReportedAsLostConnectionAfterASwitch()
         {
             // No using: TestServer.Dispose would call StopServer a second time, which throws.
-            TestServer server = new TestServer(false);
+            TestServer server = new TestServer(true);
             GameNetwork client;
             try
             {
-                client = server.Connect();
+                client = server.LogIn("player");
+                client.SwitchServer("127.0.0.1", server.TcpPort, 0, "");
+                Assert.NotNull(TestServer.WaitFor(client, (short)MessageTypes32.JoinPendUDPGroup));
             }
             finally
             {

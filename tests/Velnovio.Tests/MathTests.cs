@@ -133,6 +133,7 @@ namespace Velnovio.Tests
         [InlineData(-5, 4, 20, 2, true)]
         [InlineData(20, 20, 5, 5, false)]
         [InlineData(11, 0, 5, 10, false)]
+        [InlineData(2, 2, 3, 3, true)]
         public void IntersectsWith_WhenEdgesCross(float x, float y, float w, float h, bool expected)
         {
             var q = new Quadrilateral(0, 0, 10, 10);
@@ -192,6 +193,10 @@ namespace Velnovio.Tests
 
             q.ResetToOrigin();
             MathAssert.Corners(q, (15, 29), (15, 31), (25, 29), (25, 31));
+
+            q.Rotate(QuarterTurn);
+            q.CenterOnVector(new Vector2F(0, 0));
+            MathAssert.Corners(q, (-1, -5), (-1, 5), (1, -5), (1, 5));
         }
 
         [Fact]

@@ -10,6 +10,7 @@ using Velnovio.Logging;
 using Velnovio.Math;
 using Velnovio.Network;
 using Velnovio.PC.Client;
+using Velnovio.Server;
 using Velnovio.Server.DataStructures;
 using Velnovio.Server.Network;
 using VelnovioTest.Client.Network;
@@ -20,7 +21,7 @@ namespace Velnovio.Tests
     /// <summary>
     /// A dynamic entity for the tick tests: it counts its updates, notes any Update that did not
     /// follow an Initialize, and when ReplyType is set returns a 251 message with payload "tick"
-    /// for its own client.
+    /// for its own client. With Throws set, Update throws.
     /// </summary>
     internal sealed class TickEntity : StateDynamicEntity
     {
@@ -28,6 +29,7 @@ namespace Velnovio.Tests
         public int Updates;
         public int UpdatesWithoutInitialize;
         public short ReplyType;
+        public bool Throws;
 
         public TickEntity(int clientId, int id, byte type, float x, float y)
             : base(clientId, id, type, 1, new Vector3F(x, y, 0), new Quadrilateral(0, 0, 2, 2))
@@ -43,6 +45,7 @@ namespace Velnovio.Tests
         {
             if (Interlocked.Exchange(ref _initialized, 0) == 0) Interlocked.Increment(ref UpdatesWithoutInitialize);
             Interlocked.Increment(ref Updates);
+            if (Throws) throw new InvalidOperationException("Update failed.");
 
             List<ServerMessage> messages = new List<ServerMessage>();
             if (ReplyType != 0)
@@ -177,6 +180,14 @@ namespace Velnovio.Tests
             Assert.Equal(100, big.Components.Count);
             Assert.Contains(big, domain.QueryStateObjects(1, new RectangleF(540, 540, 2, 2)));
             Assert.DoesNotContain(big, domain.QueryStateObjects(1, new RectangleF(700, 700, 2, 2)));
+
+            big.CurrentPosition = new Vector3F(200, 200, 0);
+            domain.GetZone(1).Move(big);
+            Assert.Contains(big, domain.QueryStateObjects(1, new RectangleF(240, 240, 2, 2)));
+            Assert.DoesNotContain(big, domain.QueryStateObjects(1, new RectangleF(540, 540, 2, 2)));
+
+            domain.RemoveStateObject(big);
+            Assert.Equal(0, domain.GetZone(1).Count);
         }
 
         [Fact]
@@ -251,12 +262,13 @@ namespace Velnovio.Tests
         }
 
         [Fact]
-        public void TickUpdatesMoreThanTenEntitiesInTurn()
+        public void TickUpdatesMoreThanTenEntitiesInTurnThoughOneThrows()
         {
             using (TestServer server = new TestServer(false))
             {
                 List<TickEntity> entities = Enumerable.Range(1, 12).Select(i => new TickEntity(0, i, 10, 40 * i, 100)).ToList();
                 foreach (TickEntity entity in entities) server.Domain.AddStateObject(entity);
+                server.Domain.AddStateObject(new TickEntity(0, 13, 10, 600, 100) { Throws = true });
 
                 Assert.True(TestServer.Eventually(() => entities.All(e => e.Updates >= 2)));
             }
@@ -334,6 +346,27 @@ namespace Velnovio.Tests
                 Assert.Equal((byte)20, info.StateObjectType);
                 Assert.Null(server.Domain.GetStateObject(1, 20));
                 Assert.Same(playerD, server.Domain.GetStateObject(2, 20));
+            }
+        }
+
+        [Fact]
+        public void AStoppedDomainAndServerStartAgain()
+        {
+            new VelnovioServer().Dispose();
+            using (TestServer server = new TestServer(false))
+            {
+                ApplicationDomain domain = (ApplicationDomain)server.Domain;
+                domain.Stop();
+                domain.Start();
+                TickEntity entity = new TickEntity(0, 1, 10, 500, 500);
+                domain.AddStateObject(entity);
+                Assert.True(TestServer.Eventually(() => entity.Updates >= 2));
+
+                server.Server.StopServer();
+                server.Server.StartServer("127.0.0.1", server.TcpPort, server.UdpPort);
+                GameNetwork client = server.Connect();
+                client.SendApplicationDomainListRequest();
+                Assert.NotNull(TestServer.WaitFor(client, (short)MessageTypes32.AppDomainInformationList));
             }
         }
 

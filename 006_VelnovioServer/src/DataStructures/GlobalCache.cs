@@ -31,9 +31,10 @@ namespace Velnovio.Server.DataStructures
         /// </summary>
         public void AddValue(string key, object value)
         {
-            if (_cacheItems.ContainsKey(key))
+            CacheItem existing;
+            if (_cacheItems.TryGetValue(key, out existing))
             {
-                _cacheItems[key].CacheData = value;
+                existing.CacheData = value;
             }
             else
             {
@@ -52,10 +53,11 @@ namespace Velnovio.Server.DataStructures
         /// </summary>
         public void UpdateValue(string key, object value)
         {
-            if (_cacheItems.ContainsKey(key))
+            CacheItem item;
+            if (_cacheItems.TryGetValue(key, out item))
             {
-                _cacheItems[key].CacheData = value;
-                _cacheItems[key].InitializeTime = DateTime.Now;
+                item.CacheData = value;
+                item.InitializeTime = DateTime.Now;
             }
         }
 
@@ -65,10 +67,11 @@ namespace Velnovio.Server.DataStructures
         public object GetValue(string key)
         {
             object retObject = null;
+            CacheItem item;
 
-            if (_cacheItems.ContainsKey(key))
+            if (_cacheItems.TryGetValue(key, out item))
             {
-                retObject = _cacheItems[key].CacheData;
+                retObject = item.CacheData;
             }
 
             return retObject;
@@ -92,10 +95,11 @@ namespace Velnovio.Server.DataStructures
         public DateTime GetInitTime(string key)
         {
             DateTime retTime = DateTime.MinValue;
+            CacheItem item;
 
-            if (_cacheItems.ContainsKey(key))
+            if (_cacheItems.TryGetValue(key, out item))
             {
-                retTime = _cacheItems[key].InitializeTime;
+                retTime = item.InitializeTime;
             }
 
             return retTime;

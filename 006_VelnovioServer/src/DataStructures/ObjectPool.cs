@@ -20,8 +20,7 @@ namespace Velnovio.Server.DataStructures
 		
 		public void AddObjectType(string objectName, Type type)
 		{
-			// The check uses the name as given while the stored key is lower-cased.
-			if(!_objectTypeDictionary.ContainsKey(objectName))
+			if(!_objectTypeDictionary.ContainsKey(objectName.ToLower()))
 			{
 				_objectTypeDictionary.AddOrUpdate(objectName.ToLower(), type, (key, oldValue) => { return type; });
 			}
@@ -49,8 +48,8 @@ namespace Velnovio.Server.DataStructures
 			}
 			else
 			{
-				procStack.Push(poolObject);
-				_objectPool.AddOrUpdate(typeName, procStack, (key, oldValue) => { return procStack; });
+				// GetOrAdd pushes onto the stack another thread may have added first.
+				_objectPool.GetOrAdd(typeName, procStack).Push(poolObject);
 			}
 		}
 		
@@ -77,7 +76,8 @@ namespace Velnovio.Server.DataStructures
 					{
 						if(!_objectPool[type.Name].TryPop(out poolObj))
 						{
-							throw new Exception("Could not get a pool object.");
+							// Another thread took the last one.
+							poolObj = (T)Activator.CreateInstance(type);
 						}
 					}
 					else

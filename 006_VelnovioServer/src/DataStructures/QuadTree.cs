@@ -53,8 +53,8 @@ namespace Velnovio.Server.DataStructures
             if (item is StateDynamicEntity)
             {
                 // Dynamic entities go into the type list as well as the tree and are not split
-                // into pieces like static objects.
-                _dynamicEntities.GetOrAdd(item.StateObjectType, (type) => new List<StateDynamicEntity>()).Add(item as StateDynamicEntity);
+                // into pieces like static objects. The list is changed under the lock Delete uses.
+                lock (sync) { _dynamicEntities.GetOrAdd(item.StateObjectType, (type) => new List<StateDynamicEntity>()).Add(item as StateDynamicEntity); }
             }
             else
             {
@@ -188,8 +188,7 @@ namespace Velnovio.Server.DataStructures
                 {
                     if (_dynamicEntities[item.StateObjectType].Contains(item as StateDynamicEntity))
                     {
-                        // Only the removal is locked; Insert adds to the same list without this
-                        // lock.
+                        // Insert adds to the same list under this lock.
                         lock (sync) { _dynamicEntities[item.StateObjectType].Remove(item as StateDynamicEntity); }
                     }
                 }
@@ -203,6 +202,16 @@ namespace Velnovio.Server.DataStructures
         /// </summary>
         public bool Move(StateObject item)
         {
+            // An object filed by its components is taken out by them and filed again, cut anew
+            // at its new position.
+            if (item.Components.Count > 0)
+            {
+                _root.Delete(item);
+                item.OldPosition = new Vector3F(item.CurrentPosition.X, item.CurrentPosition.Y, item.CurrentPosition.Z);
+                Insert(item);
+                return true;
+            }
+
             // The bounding outline is recentred only after the node tree has handled the move.
             bool hasMorphed = _root.Move(item);
             item.CenterBoundingQuadrilateral();

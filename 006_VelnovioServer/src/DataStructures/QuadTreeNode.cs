@@ -256,9 +256,9 @@ namespace Velnovio.Server.DataStructures {
 			} else {
 				lock (_subNodesSync) {
 					foreach (QuadTreeNode subnode in _subNodes) {
-						// Entries were filed by their old position, so the search for a component
-						// follows the owning object's OldPosition.
-						if (subnode.Boundaries.Contains(item.StateObject.OldPosition.X, item.StateObject.OldPosition.Y)) {
+						// Entries were filed by their old position, a component by its own center,
+						// so the search follows that.
+						if (item.IsComponent ? subnode.Boundaries.Contains(item.CurrentX, item.CurrentY) : subnode.Boundaries.Contains(item.StateObject.OldPosition.X, item.StateObject.OldPosition.Y)) {
 							subnode.Delete(item);
 						}
 					}

@@ -157,31 +157,26 @@ namespace Velnovio.Server.DataStructures
         public void AddStateObject(StateObject stateObject)
         {
             QuadTree tmpQTree = GetTree((int)stateObject.CurrentZoneId);
-
-            StateObjectKey itsKey = new StateObjectKey(stateObject.StateObjectId, stateObject.StateObjectType);
-            // A key with the same id and type is rejected even when it is a different object.
-            if (_stateObjectList.ContainsKey(itsKey))
-            {
-                throw new StateDuplicateObjectException("Object already exists!");
-            }
-
-            lock (_stateLock)
-            {
-                _stateObjectList.Add(itsKey, stateObject);
-            }
-
-            if (stateObject is StateDynamicEntity) _stateDynamicEntityListKeys.GetOrAdd(itsKey, itsKey);
-
-            // The object is already in the lists when a missing tree throws here, so it stays
-            // listed but is not in any tree.
-            if (tmpQTree != null)
-            {
-                tmpQTree.Insert(stateObject);
-            }
-            else
+            // A missing tree is refused before the object is listed.
+            if (tmpQTree == null)
             {
                 throw new StateDataException("Tree does not exist.");
             }
+
+            StateObjectKey itsKey = new StateObjectKey(stateObject.StateObjectId, stateObject.StateObjectType);
+            lock (_stateLock)
+            {
+                // A key with the same id and type is rejected even when it is a different object.
+                if (_stateObjectList.ContainsKey(itsKey))
+                {
+                    throw new StateDuplicateObjectException("Object already exists!");
+                }
+
+                _stateObjectList.Add(itsKey, stateObject);
+                if (stateObject is StateDynamicEntity) _stateDynamicEntityListKeys.GetOrAdd(itsKey, itsKey);
+            }
+
+            tmpQTree.Insert(stateObject);
         }
 
         /// <summary>
@@ -191,17 +186,17 @@ namespace Velnovio.Server.DataStructures
         public void DeleteStateObject(StateObject stateObject)
         {
             StateObjectKey itsKey = new StateObjectKey(stateObject.StateObjectId, stateObject.StateObjectType);
-            if (_stateObjectList.ContainsKey(itsKey))
+            // Both lists change under the lock, so GetNextObjectForProcessing never sees a key
+            // whose object is gone.
+            lock (_stateLock)
             {
-                lock (_stateLock)
+                if (_stateObjectList.Remove(itsKey))
                 {
-                    _stateObjectList.Remove(itsKey);
+                    StateObjectKey removedKey;
+                    // A dynamic entity whose key is listed but not in the dynamic key set throws after
+                    // it has already been removed from the main list.
+                    if (stateObject is StateDynamicEntity && !_stateDynamicEntityListKeys.TryRemove(itsKey, out removedKey)) throw new Exception("Could not remove State Object Key in StateDB.");
                 }
-
-                StateObjectKey removedKey;
-                // A dynamic entity whose key is listed but not in the dynamic key set throws after
-                // it has already been removed from the main list.
-                if (stateObject is StateDynamicEntity && !_stateDynamicEntityListKeys.TryRemove(itsKey, out removedKey)) throw new Exception("Could not remove State Object Key in StateDB.");
             }
 
             QuadTree tmpQTree = GetTree((int)stateObject.CurrentZoneId);
@@ -220,20 +215,20 @@ namespace Velnovio.Server.DataStructures
             StateObjectKey itsKey = new StateObjectKey(Id, stateObjectType);
             // A missing key gives null, and every stored key is printed to the debug output to
             // help trace the lookup.
-            if (_stateObjectList.ContainsKey(itsKey))
+            lock (_stateLock)
             {
-                lock (_stateLock)
+                if (_stateObjectList.ContainsKey(itsKey))
                 {
                     return _stateObjectList[itsKey];
                 }
-            }
-            else
-            {
-                foreach (StateObjectKey key in _stateObjectList.Keys)
+                else
                 {
-                    Debug.Print(key.StateObjectId.ToString() + " " + key.StateObjectType.ToString());
+                    foreach (StateObjectKey key in _stateObjectList.Keys)
+                    {
+                        Debug.Print(key.StateObjectId.ToString() + " " + key.StateObjectType.ToString());
+                    }
+                    return null;
                 }
-                return null;
             }
         }
 
@@ -278,24 +273,26 @@ namespace Velnovio.Server.DataStructures
         {
             StateDynamicEntity nextObject = null;
 
-            // A fresh snapshot each call, so entities added or removed between calls shift the
-            // index; one may be skipped or visited twice.
-            List<StateObjectKey> stateObjectKeyList = _stateDynamicEntityListKeys.Values.ToList();
-
-            // Wraps to the start once the last entity has been returned; with 3 entities the
-            // indexes run 0, 1, 2, 0, ...
-            if (stateObjectKeyList.Count <= _currentIndex + 1)
-            {
-                _currentIndex = -1;
-            }
-
-            if (stateObjectKeyList.Count > 0) _currentIndex++;
-
-            // Only reached with an empty key set, where the index was reset and never advanced.
-            if (_currentIndex == -1) return null;
-
+            // The snapshot, the index and the lookup are taken under the lock that adds and
+            // deletes hold.
             lock (_stateLock)
             {
+                // A fresh snapshot each call, so entities added or removed between calls shift the
+                // index; one may be skipped or visited twice.
+                List<StateObjectKey> stateObjectKeyList = _stateDynamicEntityListKeys.Values.ToList();
+
+                // Wraps to the start once the last entity has been returned; with 3 entities the
+                // indexes run 0, 1, 2, 0, ...
+                if (stateObjectKeyList.Count <= _currentIndex + 1)
+                {
+                    _currentIndex = -1;
+                }
+
+                if (stateObjectKeyList.Count > 0) _currentIndex++;
+
+                // Only reached with an empty key set, where the index was reset and never advanced.
+                if (_currentIndex == -1) return null;
+
                 nextObject = (StateDynamicEntity)_stateObjectList[stateObjectKeyList[_currentIndex]];
             }
 

@@ -48,11 +48,11 @@ namespace Velnovio.Server.Network
         public void AssignChannel(INetChannel channel)
         {
             INetChannel assignedChannel = channel.IsUDPChannel ? _udpChannel : _tcpChannel;
-            INetChannel otherChannel = channel.IsUDPChannel ? _tcpChannel : _udpChannel;
+            INetChannel otherChannel = (channel.IsUDPChannel ? _tcpChannel : _udpChannel) ?? assignedChannel;
 
             channel.AssignSessionId(_sessionId);
-            // The other channel must already be assigned; token and name are taken from it, not
-            // from the client.
+            // Token and name are taken from the other channel, or from the held one of the same
+            // kind when there is no other, not from the client.
             channel.Token = otherChannel.Token;
             channel.ChannelName = otherChannel.ChannelName;
             channel.ApplicationDomainId = _applicationDomainId;

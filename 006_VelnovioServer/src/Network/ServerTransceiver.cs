@@ -71,6 +71,8 @@ namespace Velnovio.Server.Network
         private int _frameRate = 300;
         private int _packetTimerInterval = 0;
         private Timer _packetProcessTimer;
+        // Held while Stop disposes the packet timer or a pass re-arms it.
+        private object _timerSync = new object();
 
         #endregion Message Queues
 
@@ -189,6 +191,15 @@ namespace Velnovio.Server.Network
             if (_tcpNetServer != null)
             {
                 _tcpNetServer.Disconnect();
+            }
+            lock (_timerSync)
+            {
+                if (_packetProcessTimer != null)
+                {
+                    _packetProcessTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                    _packetProcessTimer.Dispose();
+                    _packetProcessTimer = null;
+                }
             }
         }
 
@@ -312,20 +323,31 @@ namespace Velnovio.Server.Network
         #region Packet/Message Handling
 
         /// <summary>
-        /// Runs on a task thread; _isSending keeps the timer from starting a second send while this
-        /// one is still blocked on a dead client.
+        /// Runs on a task thread; _isSending, set before the task starts, keeps the timer from
+        /// starting a second send while this one is still blocked on a dead client.
         /// </summary>
         private void SendMessages()
         {
-            _isSending = true;
-            foreach (Client c in _clients.Values)
+            try
             {
-                if (c.TcpChannel != null)
-                    c.TcpChannel.Send();
-                if (c.UdpChannel != null)
-                    c.UdpChannel.Send();
+                // A copy, since the timer thread adds and removes clients meanwhile.
+                List<Client> clients;
+                lock (_channelSync)
+                {
+                    clients = _clients.Values.ToList();
+                }
+                foreach (Client c in clients)
+                {
+                    if (c.TcpChannel != null)
+                        c.TcpChannel.Send();
+                    if (c.UdpChannel != null)
+                        c.UdpChannel.Send();
+                }
             }
-            _isSending = false;
+            finally
+            {
+                _isSending = false;
+            }
         }
 
         /// <summary>
@@ -490,6 +512,7 @@ namespace Velnovio.Server.Network
                 // outgoing message processing
                 if (!_isSending)
                 {
+                    _isSending = true;
                     // Some actions (the ones on the Send message) are blocking. 
                     // If a client dies these can block for several seconds causing 
                     // the server to go unresponsive.  Use a task thread for sending messages
@@ -505,9 +528,12 @@ namespace Velnovio.Server.Network
             finally
             {
                 // Re-arm even after an exception so one bad packet cannot stop all network
-                // processing.
-                if (_packetProcessTimer != null)
-                    _packetProcessTimer.Change(_packetTimerInterval, Timeout.Infinite);
+                // processing; after Stop there is no timer.
+                lock (_timerSync)
+                {
+                    if (_packetProcessTimer != null)
+                        _packetProcessTimer.Change(_packetTimerInterval, Timeout.Infinite);
+                }
             }
         }
 
@@ -838,9 +864,10 @@ namespace Velnovio.Server.Network
             lock (_channelSync)
             {
                 // The new channel's temporary session is dropped without disconnecting it, since
-                // the channel moves to the desired client. Its end point key is left mapping to
-                // the old id.
+                // the channel moves to the desired client. Its end point key now maps to that
+                // client.
                 _clients.Remove(cacheValue.CurrentSessionId);
+                _channelEPLookup[channel.EndPoint == null ? channel.ChannelID : channel.EndPoint.ToString()] = cacheValue.DesiredSessionId;
             }
             channel.State = ChannelState.LoggedIn;
             clientDesiredSession.AssignChannel(channel);
@@ -1021,10 +1048,12 @@ namespace Velnovio.Server.Network
                     {
                         c.SendKeepAliveMessage();
                     }
+                    // A logged-out client is left to be removed and reported below.
                     if ((DateTime.Now.Ticks - c.LinkdeadStart) > (TimeSpan.TicksPerSecond * 30))
                     {
                         lostNames.Add(c.Client.SessionId);
-                        RemoveClient(c.Client.SessionId, "Client " + c.Client.SessionId + " is linkdead");
+                        if (!lost.Contains(c.Client.SessionId))
+                            RemoveClient(c.Client.SessionId, "Client " + c.Client.SessionId + " is linkdead");
                     }
                 }
 
@@ -1059,7 +1088,7 @@ namespace Velnovio.Server.Network
 
         /// <summary>
         /// When a channel gets a name, the name is mapped to its session; a name already in use
-        /// keeps its first session.
+        /// keeps its first session, and a name whose session is gone is mapped anew.
         /// </summary>
         void channel_PropertyChanged(object sender, PropertyChangedArgs args)
         {
@@ -1074,11 +1103,11 @@ namespace Velnovio.Server.Network
         {
             lock (_nameSync)
             {
-                if (!_clientNameLookup.ContainsKey(name))
+                lock (_channelSync)
                 {
-                    lock (_channelSync)
+                    if (!_clientNameLookup.ContainsKey(name) || !_clients.ContainsKey(_clientNameLookup[name]))
                     {
-                        _clientNameLookup.Add(name, sessionId);
+                        _clientNameLookup[name] = sessionId;
                     }
                 }
             }
