@@ -30,7 +30,8 @@ namespace Velnovio.PC.Client
 
         private Timer _packetProcessTimer;
 
-        // Held while Stop disposes the packet timer or a tick stops or re-arms it.
+        // Held while Stop disposes the packet timer, a tick stops, updates or re-arms it, or
+        // SwitchServer reads the new connection.
         private object _timerSync = new object();
 
         private IClientTransceiverFactory _clientTransceiverFactory;
@@ -128,8 +129,10 @@ namespace Velnovio.PC.Client
             // disconnect is.
             _isSwitchingServer = true;
             _clientTransceiver.AppName = newAppName;
-            // Passes the current TCP token so the new server can take over the session.
-            _clientTransceiver.SwitchServer(host, port, applicationDomainId, _clientTransceiver.TcpChannel.Token, true, false);
+            // Passes the current TCP token so the new server can take over the session. Under the
+            // timer lock, so that a tick does not read the token answer the switch waits for.
+            lock (_timerSync)
+                _clientTransceiver.SwitchServer(host, port, applicationDomainId, _clientTransceiver.TcpChannel.Token, true, false);
             _isSwitchingServer = false;
         }
 
@@ -289,9 +292,8 @@ namespace Velnovio.PC.Client
             {
                 if (_packetProcessTimer == null) return;
                 _packetProcessTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                _clientTransceiver.Update();
             }
-
-            _clientTransceiver.Update();
 
             long startTicks = DateTime.Now.Ticks;
 

@@ -195,6 +195,7 @@ namespace Velnovio.Tests
                 client = server.LogIn("player");
                 client.SwitchServer("127.0.0.1", server.TcpPort, 0, "");
                 Assert.NotNull(TestServer.WaitFor(client, (short)MessageTypes32.JoinPendUDPGroup));
+                Assert.True(TestServer.Eventually(() => client.ClientTransceiver.UdpChannel != null && client.ClientTransceiver.UdpChannel.SessionId == client.SessionId));
             }
             finally
             {
