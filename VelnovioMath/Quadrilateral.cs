@@ -10,7 +10,7 @@ namespace Velnovio.Math
     /// </summary>
     public class Quadrilateral
     {
-        #region Properites & Private Variable
+        #region Properties & Private Variables
 
         private Vector2F _topLeft;
         private Vector2F _topRight;
@@ -139,11 +139,11 @@ namespace Velnovio.Math
             // Read before any corner changes, since Center is computed from the corners.
             PointF center = new PointF(this.Center.X, this.Center.Y);
 
-            using (Matrix myMatrix = new Matrix())
+            using (Matrix matrix = new Matrix())
             {
                 // Matrix.RotateAt takes degrees, while angle is in radians.
-                myMatrix.RotateAt((float)(angle * 180.0 / System.Math.PI), center);
-                myMatrix.TransformPoints(points);
+                matrix.RotateAt((float)(angle * 180.0 / System.Math.PI), center);
+                matrix.TransformPoints(points);
             }
 
             // The array order is TopLeft, TopRight, BottomRight, BottomLeft, matching the
@@ -382,22 +382,22 @@ namespace Velnovio.Math
             if (denominator == 0.0f)
                 return false;
 
-            float unknownA = (start1.Y - start2.Y) * (end2.X - start2.X) -
+            float numerator1 = (start1.Y - start2.Y) * (end2.X - start2.X) -
                             (start1.X - start2.X) * (end2.Y - start2.Y);
-            float unknownB = unknownA / denominator;
+            float position1 = numerator1 / denominator;
 
-            float unknownC = (start1.Y - start2.Y) * (end1.X - start1.X) -
+            float numerator2 = (start1.Y - start2.Y) * (end1.X - start1.X) -
                             (start1.X - start2.X) * (end1.Y - start1.Y);
-            float unknownD = unknownC / denominator;
+            float position2 = numerator2 / denominator;
 
-            if (unknownB < 0.0f || unknownB > 1.0f ||
-                  unknownD < 0.0f || unknownD > 1.0f)
+            if (position1 < 0.0f || position1 > 1.0f ||
+                  position2 < 0.0f || position2 > 1.0f)
                 return false;
 
             PointF interceptVector = new PointF();
-            // The intersection comes from the first segment's parameter unknownB.
-            interceptVector.X = start1.X + unknownB * (end1.X - start1.X);
-            interceptVector.Y = start1.Y + unknownB * (end1.Y - start1.Y);
+            // The intersection comes from the first segment's parameter position1.
+            interceptVector.X = start1.X + position1 * (end1.X - start1.X);
+            interceptVector.Y = start1.Y + position1 * (end1.Y - start1.Y);
 
             intersectVector = new Vector2F(interceptVector.X, interceptVector.Y);
 

@@ -67,7 +67,7 @@ namespace Velnovio.PC.Client
 
         /// <summary>
         /// Gets and sets the client transceiver.  In this way, you can create a fake client transceiver for unit testing.
-        /// If you do that you need to make sure you call the Start for itt.
+        /// If you do that you need to make sure you call the Start for it.
         /// </summary>
         public IClientTransceiver ClientTransceiver
         {
@@ -150,7 +150,7 @@ namespace Velnovio.PC.Client
         }
 
         /// <summary>
-        /// Sends a request to the server to connect us to the server that wlil host the application specified.
+        /// Sends a request to the server to connect us to the server that will host the application specified.
         /// </summary>
         /// <param name="applicationDomainId">The application domain identifier.</param>
         public virtual void SendApplicationDomainRequest(short applicationDomainId)
@@ -349,8 +349,8 @@ namespace Velnovio.PC.Client
                             {
                                 // Assumes the disconnect packet always carries a payload. A null
                                 // payload throws here and stops the drain.
-                                ClientNetMessage m = new ClientNetMessage(packet.SourceID, packet.MessageClass, packet.MessageType, "You have been disconnected " + packet.Payload.ToString(), packet.SentTime);
-                                AddMessageToIncomingQueue(m);
+                                ClientNetMessage disconnectMessage = new ClientNetMessage(packet.SourceID, packet.MessageClass, packet.MessageType, "You have been disconnected " + packet.Payload.ToString(), packet.SentTime);
+                                AddMessageToIncomingQueue(disconnectMessage);
                             }
                             break;
                         case (short)MessageTypes32.PacketProcessEvent:
@@ -359,8 +359,8 @@ namespace Velnovio.PC.Client
                             // The payload must be the raw byte array of the domain list. It is
                             // parsed here, so readers receive an AppServerList.
                             AppServerList list = new AppServerList((byte[])packet.Payload);
-                            ClientNetMessage lMessage = new ClientNetMessage(packet.SourceID, packet.MessageClass, packet.MessageType, list,packet.SentTime);
-                            AddMessageToIncomingQueue(lMessage);
+                            ClientNetMessage listMessage = new ClientNetMessage(packet.SourceID, packet.MessageClass, packet.MessageType, list,packet.SentTime);
+                            AddMessageToIncomingQueue(listMessage);
                             break;
                         case (short)MessageTypes32.ApplicationDomainJoined:
                             // Both channels take the id saved by the last
@@ -370,8 +370,8 @@ namespace Velnovio.PC.Client
                                 _clientTransceiver.TcpChannel.ApplicationDomainId = _applicationDomainId;
                             if (_clientTransceiver.UdpChannel != null)
                                 _clientTransceiver.UdpChannel.ApplicationDomainId = _applicationDomainId;
-                            ClientNetMessage message32425 = new ClientNetMessage(packet.SourceID, packet.MessageClass, packet.MessageType, null,packet.SentTime);
-                            AddMessageToIncomingQueue(message32425);
+                            ClientNetMessage joinedMessage = new ClientNetMessage(packet.SourceID, packet.MessageClass, packet.MessageType, null,packet.SentTime);
+                            AddMessageToIncomingQueue(joinedMessage);
                             break;
                         default:
                             HandlePacket(packet);

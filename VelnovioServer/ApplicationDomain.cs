@@ -68,15 +68,15 @@ namespace Velnovio.Server
             // TickRate must be a positive integer. It is turned into milliseconds per tick, e.g.
             // 66 gives 1000 / 66 = 15.15, rounded to 15 ms. Zero makes the division infinite and
             // Convert.ToInt32 throw. A missing or unparsable value keeps 66.
-            String tickrate = ConfigurationManager.AppSettings["TickRate"];
+            String tickRateString = ConfigurationManager.AppSettings["TickRate"];
 
             // Set config based on Tickrate
-            if (!string.IsNullOrEmpty(tickrate))
+            if (!string.IsNullOrEmpty(tickRateString))
             {
-                int tr = 0;
-                if (Int32.TryParse(tickrate, out tr))
+                int tickRate = 0;
+                if (Int32.TryParse(tickRateString, out tickRate))
                 {
-                    _tickRate = tr;
+                    _tickRate = tickRate;
                 }
             }
 
@@ -373,7 +373,7 @@ namespace Velnovio.Server
                     }
                     else
                     {
-                        // Send an application domain failed message indicating that this client already has an applciation domain associated to it
+                        // Send an application domain failed message indicating that this client already has an application domain associated to it
                         msg = new ServerMessage(networkTime, 250, 32426);
                         msg.Payload = "Already using application domain " + message.ClientInfo.ApplicationDomainId.ToString();
                     }
@@ -420,13 +420,13 @@ namespace Velnovio.Server
 
         private void RunProcess(object ent)
         {
-            StateDynamicEntity entt = ent as StateDynamicEntity;
+            StateDynamicEntity entity = ent as StateDynamicEntity;
             List<ServerMessage> itemData = null;
 
             try
             {
-                entt.Initialize();
-                itemData = entt.Update(this, _logger);
+                entity.Initialize();
+                itemData = entity.Update(this, _logger);
             }
             catch (Exception ex)
             {

@@ -85,7 +85,7 @@ namespace Velnovio.Server
         private int _frameRate = 300;
         private int _packetTimerInterval = 10;
         private Timer _packetProcessTimer;
-        private IServerTransceiver _clientTransceiver = null;
+        private IServerTransceiver _serverTransceiver = null;
         private string _host = string.Empty;
         private int _tcpPort = 0;
         private int _udpPort = 0;
@@ -146,11 +146,11 @@ namespace Velnovio.Server
             // calculate the timer interval; this determines how quick responses to incoming packets will be processed
             _packetTimerInterval = Convert.ToInt32(System.Math.Round((1.0 / (double)_frameRate) * 1000.0, MidpointRounding.AwayFromZero));
 
-            _clientTransceiver = _serverTransceiverFactory.CreateServerTransceiver(ServerName);
+            _serverTransceiver = _serverTransceiverFactory.CreateServerTransceiver(ServerName);
 
             // start the transceiver
-            _clientTransceiver.StartTcp(serverHost, tcpPort, 0, _frameRate);
-            _clientTransceiver.StartUdp(serverHost, udpPort, 0, _frameRate);
+            _serverTransceiver.StartTcp(serverHost, tcpPort, 0, _frameRate);
+            _serverTransceiver.StartUdp(serverHost, udpPort, 0, _frameRate);
 
             // start the appDomains
             foreach (ApplicationDomain appDomain in _applicationDomains.Values)
@@ -189,8 +189,8 @@ namespace Velnovio.Server
                 appDomain.Stop();
             }
 
-            if (_clientTransceiver != null)
-                _clientTransceiver.Stop();
+            if (_serverTransceiver != null)
+                _serverTransceiver.Stop();
             _applicationDomains.Clear();
         }
 
@@ -213,9 +213,9 @@ namespace Velnovio.Server
             ReadOnlyCollection<StatisticGroup> statGroups = null;              
 
             // get transceiver stats
-            if (_clientTransceiver != null)
+            if (_serverTransceiver != null)
             {
-                statGroups = _clientTransceiver.GetStatistics();
+                statGroups = _serverTransceiver.GetStatistics();
                 foreach (StatisticGroup statGroup in statGroups)
                 {
                     statGroup.Name = "Client " + statGroup.Name;
@@ -265,7 +265,7 @@ namespace Velnovio.Server
         {
             try
             {
-                Packet incomingPacket = _clientTransceiver.ReadPacket();
+                Packet incomingPacket = _serverTransceiver.ReadPacket();
 
                 while (incomingPacket != null)
                 {
@@ -273,7 +273,7 @@ namespace Velnovio.Server
                     {
                         if (!CheckLogin(incomingPacket))
                         {
-                            incomingPacket = _clientTransceiver.ReadPacket();
+                            incomingPacket = _serverTransceiver.ReadPacket();
                             continue;
                         }
                     }
@@ -282,12 +282,12 @@ namespace Velnovio.Server
                     {
                         if (!CheckLoginResponse(incomingPacket))
                         {
-                            incomingPacket = _clientTransceiver.ReadPacket();
+                            incomingPacket = _serverTransceiver.ReadPacket();
                             continue;
                         }
                     }
 
-                    Client remoteClient = _clientTransceiver.GetClient(incomingPacket.SourceID) as Client;
+                    Client remoteClient = _serverTransceiver.GetClient(incomingPacket.SourceID) as Client;
                     // A client removed since its packet came in has no channel, so its packet is dropped.
                     INetChannel channel = remoteClient == null ? null : incomingPacket.IsUDP ? remoteClient.UdpChannel : remoteClient.TcpChannel;
 
@@ -320,10 +320,10 @@ namespace Velnovio.Server
                         }
                     }
 
-                    incomingPacket = _clientTransceiver.ReadPacket();
+                    incomingPacket = _serverTransceiver.ReadPacket();
                 }
 
-                ServerMessage newServerMessage = _clientTransceiver.ReadMessage();
+                ServerMessage newServerMessage = _serverTransceiver.ReadMessage();
                 while (newServerMessage != null)
                 {
 
@@ -345,7 +345,7 @@ namespace Velnovio.Server
                         }
                     }
 
-                    newServerMessage = _clientTransceiver.ReadMessage();
+                    newServerMessage = _serverTransceiver.ReadMessage();
                 }
 
                 // now listen to all the application domain messages to be sent out
@@ -413,7 +413,7 @@ namespace Velnovio.Server
             else
             {
                 // then we need to find the channel in the transceiver
-                channel = _clientTransceiver.GetChannel(channelListKey.SessionId, channelListKey.IsUdp);
+                channel = _serverTransceiver.GetChannel(channelListKey.SessionId, channelListKey.IsUdp);
                 if (channel != null)
                 {
                     channels.AddOrUpdate(channelListKey, channel, (myKey, oldValue) => channel);
@@ -431,7 +431,7 @@ namespace Velnovio.Server
                     }
                     else
                     {
-                        channel = _clientTransceiver.GetChannel(channelListKey.SessionId, channelListKey.IsUdp);
+                        channel = _serverTransceiver.GetChannel(channelListKey.SessionId, channelListKey.IsUdp);
                         if (channel != null)
                         {
                             channels.AddOrUpdate(channelListKey, channel, (myKey, oldValue) => channel);
@@ -445,7 +445,7 @@ namespace Velnovio.Server
 
         private bool CheckLogin(Packet loginPacket)
         {
-            INetChannel channel = _clientTransceiver.GetChannel((int)loginPacket.SourceID, loginPacket.IsUDP);
+            INetChannel channel = _serverTransceiver.GetChannel((int)loginPacket.SourceID, loginPacket.IsUDP);
             string errorMessage = string.Empty;
             string clientName = (string)loginPacket.Payload;
 
@@ -464,14 +464,14 @@ namespace Velnovio.Server
             }
 
             // check to see if any other client has the same name last in name table
-            Client lastClient = _clientTransceiver.GetClientByName(clientName) as Client;
+            Client lastClient = _serverTransceiver.GetClientByName(clientName) as Client;
             if (lastClient != null && lastClient.SessionId != channel.SessionId)
             {
                 // This client is already present.
                 // Is he linkdead?
                 if (lastClient.IsLinkDead)
                 {
-                    _clientTransceiver.RemoveClient(lastClient.SessionId, "Relogging in");
+                    _serverTransceiver.RemoveClient(lastClient.SessionId, "Relogging in");
                     // Allow us to link up with him.
                     channel.ChannelName = clientName;
                     return true;
@@ -480,7 +480,7 @@ namespace Velnovio.Server
                 // This client is already playing
                 errorMessage = "Client  " + clientName + " is already connected!";
                 channel.Disconnect(errorMessage);
-                _clientTransceiver.RemoveClient(channel.SessionId, errorMessage);
+                _serverTransceiver.RemoveClient(channel.SessionId, errorMessage);
                 _logger.Warn(errorMessage);
                 return false;
             }
@@ -492,7 +492,7 @@ namespace Velnovio.Server
 
         private bool CheckLoginResponse(Packet loginResponsePacket)
         {
-            INetChannel channel = _clientTransceiver.GetChannel((int)loginResponsePacket.SourceID, loginResponsePacket.IsUDP);
+            INetChannel channel = _serverTransceiver.GetChannel((int)loginResponsePacket.SourceID, loginResponsePacket.IsUDP);
             string errorMessage = string.Empty;
 
             if (channel == null)
@@ -508,7 +508,7 @@ namespace Velnovio.Server
             {
                 errorMessage = "Client  " + clientName + " has wrong state for logging in! state=" + channel.State;
                 channel.Disconnect(errorMessage);
-                _clientTransceiver.RemoveClient(channel.SessionId, errorMessage);
+                _serverTransceiver.RemoveClient(channel.SessionId, errorMessage);
                 _logger.Warn(errorMessage);
                 return false;
             }

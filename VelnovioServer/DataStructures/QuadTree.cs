@@ -19,7 +19,7 @@ namespace Velnovio.Server.DataStructures
         private float _minNodeHeight = 10f;
         private float _minNodeWidth = 10f;
         ConcurrentDictionary<byte, List<StateDynamicEntity>> _dynamicEntities = new ConcurrentDictionary<byte, List<StateDynamicEntity>>();
-        object sync = new object();
+        object _sync = new object();
 
         #endregion Fields
 
@@ -54,7 +54,7 @@ namespace Velnovio.Server.DataStructures
             {
                 // Dynamic entities go into the type list as well as the tree and are not split
                 // into pieces like static objects. The list is changed under the lock Delete uses.
-                lock (sync) { _dynamicEntities.GetOrAdd(item.StateObjectType, (type) => new List<StateDynamicEntity>()).Add(item as StateDynamicEntity); }
+                lock (_sync) { _dynamicEntities.GetOrAdd(item.StateObjectType, (type) => new List<StateDynamicEntity>()).Add(item as StateDynamicEntity); }
             }
             else
             {
@@ -121,11 +121,11 @@ namespace Velnovio.Server.DataStructures
 
             Vector2F center = size.Center;
             Ray2F line = new Ray2F(origin, heading);
-            float height = size.Height / 2;
+            float halfHeight = size.Height / 2;
             float subHeight = size.Height;
             // Looks half the object's height past the distance travelled, so the front edge is
             // covered, not only the centre.
-            Vector2F check = line.GetPoint(distanceTraveled + height);
+            Vector2F check = line.GetPoint(distanceTraveled + halfHeight);
 
             // Sample points along the path are one object height apart on the major axis.
             List<Vector2F> nodes = BresenhamLine(origin, check, subHeight);
@@ -138,8 +138,8 @@ namespace Velnovio.Server.DataStructures
             float minY = GetMin(ys);
             float maxY = GetMax(ys);
 
-            float width = (maxX - minX) * 2;
-            float h = maxY - minY;
+            float queryWidth = (maxX - minX) * 2;
+            float queryHeight = maxY - minY;
 
             // The outline is moved to each sample point in turn, so on return it sits at the last
             // point, not at origin.
@@ -147,8 +147,8 @@ namespace Velnovio.Server.DataStructures
             {
                 size.CenterOnVector(node);
 
-                RectangleF a = new RectangleF(node.X, node.Y, width, h);
-                List<StateObject> stateObjects = Query(a);
+                RectangleF queryArea = new RectangleF(node.X, node.Y, queryWidth, queryHeight);
+                List<StateObject> stateObjects = Query(queryArea);
 
                 if (stateObjects.Count > 0)
                 {
@@ -189,7 +189,7 @@ namespace Velnovio.Server.DataStructures
                     if (_dynamicEntities[item.StateObjectType].Contains(item as StateDynamicEntity))
                     {
                         // Insert adds to the same list under this lock.
-                        lock (sync) { _dynamicEntities[item.StateObjectType].Remove(item as StateDynamicEntity); }
+                        lock (_sync) { _dynamicEntities[item.StateObjectType].Remove(item as StateDynamicEntity); }
                     }
                 }
             }

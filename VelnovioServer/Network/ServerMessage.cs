@@ -11,7 +11,7 @@ namespace Velnovio.Server.Network
     {
         #region Fields
 
-        private bool encryptYn = false;
+        private bool _encryptYn = false;
         private float _timeMessageSent = 0;
         private int _sourceId = 0;
         private int _targetId = 0;
@@ -41,7 +41,7 @@ namespace Velnovio.Server.Network
 
         public NetDeliveryMethod TransportType { get { return _transportType; } set { _transportType = value; } }
 
-        public bool EncryptYn { get { return encryptYn; } set { encryptYn = value; } }
+        public bool EncryptYn { get { return _encryptYn; } set { _encryptYn = value; } }
 
         public IClientInfo ClientInfo { get { return _clientInfo; } }
 

@@ -581,7 +581,7 @@ namespace Velnovio.Server.Network
             INetMessage message;
             while ((message = _tcpNetServer.ReadMessage()) != null)
             {
-                HandlIMMessage(message);
+                HandleIMMessage(message);
                 message.Dispose();
             }
         }
@@ -590,22 +590,22 @@ namespace Velnovio.Server.Network
         /// Senders without an end point are keyed by ConnectionID, matching the keys OnConnect
         /// stores.
         /// </summary>
-        private void HandlIMMessage(INetMessage im)
+        private void HandleIMMessage(INetMessage im)
         {
-            string tmpSender = string.Empty;
+            string sender = string.Empty;
 
             if (im.SenderConnection != null)
             {
                 if (im.SenderConnection.RemoteEndpoint == null)
-                    tmpSender = im.SenderConnection.ConnectionID;
+                    sender = im.SenderConnection.ConnectionID;
                 else
-                    tmpSender = im.SenderConnection.RemoteEndpoint.ToString();
+                    sender = im.SenderConnection.RemoteEndpoint.ToString();
             }
 
             switch (im.MessageType)
             {
                 case NetMessageType.Data:
-                    HandlePacket(tmpSender, im.ReadBytes(im.LengthBytes), false);
+                    HandlePacket(sender, im.ReadBytes(im.LengthBytes), false);
                     break;
                 case NetMessageType.Debug:
                     _logger.Debug(im.ReadString());
@@ -624,7 +624,7 @@ namespace Velnovio.Server.Network
                     break;
                 case NetMessageType.Disconnect:
                     // -1 means the sender has no session, so there is nothing to remove.
-                    int sessionId = GetSessionIDFromEndPoint(tmpSender);
+                    int sessionId = GetSessionIDFromEndPoint(sender);
                     if (sessionId > -1)
                         ReportLoggedOut(sessionId, string.Empty);
                     break;
@@ -643,10 +643,9 @@ namespace Velnovio.Server.Network
 
             try
             {
-                string tmpSender = sender;
                 int sourceId = NetworkUtility.GetSourceID(buffer);
 
-                channel = GetChannelForPacketHandling(sourceId, tmpSender, isUdp);
+                channel = GetChannelForPacketHandling(sourceId, sender, isUdp);
 
                 if (channel != null)
                 {
@@ -656,7 +655,7 @@ namespace Velnovio.Server.Network
                     packet.ReceivedTime = Lidgren.Network.NetTime.Now;
                     packet.IsUDP = isUdp;
 
-                    if (!CheckPacket(packet, tmpSender))
+                    if (!CheckPacket(packet, sender))
                         return;
 
                     // Packets without a source id take the channel's session id so consumers of
@@ -669,8 +668,8 @@ namespace Velnovio.Server.Network
                     // Only accept the packet when the sender address matches the channel that owns
                     // the session; a packet naming another session from a different address is
                     // silently dropped.
-                    if ((channel.EndPoint != null && (channel.EndPoint.ToString() == tmpSender)) ||
-                        (!string.IsNullOrEmpty(channel.ChannelID) && (channel.ChannelID == tmpSender)))
+                    if ((channel.EndPoint != null && (channel.EndPoint.ToString() == sender)) ||
+                        (!string.IsNullOrEmpty(channel.ChannelID) && (channel.ChannelID == sender)))
                     {
                         if (packet.MessageClass == (byte)PacketClass.ClassSystem)
                         {
@@ -683,7 +682,7 @@ namespace Velnovio.Server.Network
                                     HandleAddServerConnectionRequest(packet, channel);
                                     break;
                                 case SystemOps.OpAddServerConnectChallengeResponse:
-                                    HandlAddServerConnectionChallengResponse(packet, channel);
+                                    HandleAddServerConnectionChallengeResponse(packet, channel);
                                     break;
                                 case SystemOps.OpKeepAlive:
                                     // Throws if the session was removed in the meantime; the catch
@@ -740,7 +739,7 @@ namespace Velnovio.Server.Network
         /// With no session id only token requests and login params are allowed through; application
         /// packets and other system ops are rejected.
         /// </summary>
-        private bool CheckPacket(Packet packet, string tmpSender)
+        private bool CheckPacket(Packet packet, string sender)
         {
             if (packet.SourceID == 0 && (packet.MessageClass == (byte)PacketClass.ClassApplication || 
                 (packet.MessageClass == (byte)PacketClass.ClassSystem && (packet.MessageType != (byte)SystemOps.OpTokenRequest && 
@@ -748,7 +747,7 @@ namespace Velnovio.Server.Network
             {
                 // reject this packet as it should have been filtered by earlier code
                 string msg = string.Format("Client does not have a session id! Client info: ip = {0},  code = {1:x2}",
-                                                    tmpSender.ToString(), packet.MessageType);
+                                                    sender.ToString(), packet.MessageType);
                 _logger.Error(msg);
                 return false;
             }
@@ -833,7 +832,7 @@ namespace Velnovio.Server.Network
         /// <summary>
         /// TryRemove makes each challenge usable once; a wrong answer consumes it too.
         /// </summary>
-        private void HandlAddServerConnectionChallengResponse(Packet packet, INetChannel channel)
+        private void HandleAddServerConnectionChallengeResponse(Packet packet, INetChannel channel)
         {
             string cacheKey = AddConnectionChallengeKey + channel.SessionId;
 
@@ -899,7 +898,7 @@ namespace Velnovio.Server.Network
         /// Session id 0 means the client has no session yet, so the channel is found by sender
         /// address; lookup errors are swallowed and give null.
         /// </summary>
-        private INetChannel GetChannelForPacketHandling(int sourceId, string tmpSender, bool isUdp)
+        private INetChannel GetChannelForPacketHandling(int sourceId, string sender, bool isUdp)
         {
             INetChannel channel = null;
 
@@ -912,9 +911,9 @@ namespace Velnovio.Server.Network
                     {
                         // Returns the channel of the requested transport, which may be null when
                         // the client has only the other one.
-                        if (_channelEPLookup.ContainsKey(tmpSender))
+                        if (_channelEPLookup.ContainsKey(sender))
                         {
-                            Client c = _clients[_channelEPLookup[tmpSender]];
+                            Client c = _clients[_channelEPLookup[sender]];
                             channel = isUdp ? c.UdpChannel : c.TcpChannel;
                         }
                     }

@@ -15,9 +15,9 @@ namespace Velnovio.Server.Network
             try
             {
                 StandardKernel kernel = new StandardKernel(new NetworkModule(), new LoggerModule(), new ServerNetworkModule());
-                IServerTransceiver st = kernel.Get<IServerTransceiver>();
-                (st as ServerTransceiver).ServerName = serverName;
-                return st;
+                IServerTransceiver transceiver = kernel.Get<IServerTransceiver>();
+                (transceiver as ServerTransceiver).ServerName = serverName;
+                return transceiver;
             }
             catch (Exception)
             {
