@@ -145,7 +145,7 @@ namespace Velnovio.PC.Client
             // Falls back to UDP only when there is no TCP channel. If both are null this throws.
             if (channel == null)
                 channel = _clientTransceiver.UdpChannel;
-            PX.Packet velnovioPacket = channel.CreatePacket((byte)250, (short)32422, NetDeliveryMethod.ReliableOrdered, false);
+            PX.Packet velnovioPacket = channel.CreatePacket((byte)PacketClass.ClassSystem, (short)VelnovioServerMessages.MT_APP_SERVER_LIST_REQUEST, NetDeliveryMethod.ReliableOrdered, false);
             channel.AddPacket(velnovioPacket);
         }
 
@@ -159,7 +159,7 @@ namespace Velnovio.PC.Client
             INetChannel channel = _clientTransceiver.TcpChannel;
             if (channel == null)
                 channel = _clientTransceiver.UdpChannel;
-            PX.Packet velnovioPacket = channel.CreatePacket((byte)250, (short)32424, NetDeliveryMethod.ReliableOrdered, false);
+            PX.Packet velnovioPacket = channel.CreatePacket((byte)PacketClass.ClassSystem, 32424, NetDeliveryMethod.ReliableOrdered, false);
             velnovioPacket.Payload = applicationDomainId;
             channel.AddPacket(velnovioPacket);
         }
@@ -236,7 +236,7 @@ namespace Velnovio.PC.Client
         {
             // Class 250 carries built-in network messages handled by PacketTimerProcess. Class 251
             // marks application-defined messages, which are queued unchanged.
-            SendTCP(isCustom ? (byte)251 : (byte)250, messageType, payload);
+            SendTCP(isCustom ? (byte)PacketClass.ClassApplication : (byte)PacketClass.ClassSystem, messageType, payload);
         }
         public void SendTCP(byte messageClass, short messageType, object payload)
         {
@@ -248,7 +248,7 @@ namespace Velnovio.PC.Client
 
         public void SendUDP(bool isCustom, short messageType, object payload, NetTransportType transportType)
         {
-            SendUDP(isCustom ? (byte)251 : (byte)250, messageType, payload, transportType);
+            SendUDP(isCustom ? (byte)PacketClass.ClassApplication : (byte)PacketClass.ClassSystem, messageType, payload, transportType);
         }
 
         public void SendUDP(byte messageClass, short messageType, object payload, NetTransportType transportType)
@@ -315,7 +315,7 @@ namespace Velnovio.PC.Client
                 }
 
                 //Velnovio network message
-                if (packet.MessageClass == (byte)250)
+                if (packet.MessageClass == (byte)PacketClass.ClassSystem)
                 {
                     switch (packet.MessageType)
                     {
@@ -405,7 +405,7 @@ namespace Velnovio.PC.Client
                 {
                     message = new ClientNetMessage(
                         _clientTransceiver.TcpChannel.SessionId,
-                        (byte)250,
+                        (byte)PacketClass.ClassSystem,
                         (short)MessageTypes32.UnableToJoinApplication,
                         _clientTransceiver.ErrMessage,
                         _clientTransceiver.TcpChannel.GetServerTime());
@@ -416,7 +416,7 @@ namespace Velnovio.PC.Client
             {
                 message = new ClientNetMessage(
                 _clientTransceiver.TcpChannel.SessionId,
-                (byte)250,
+                (byte)PacketClass.ClassSystem,
                 (short)MessageTypes32.UnableToJoinApplication,
                 x.ToString(),
                 _clientTransceiver.TcpChannel.GetServerTime());
@@ -440,7 +440,7 @@ namespace Velnovio.PC.Client
         {
             ClientNetMessage message = new ClientNetMessage(
                 packet.SourceID,
-                (byte)250,
+                (byte)PacketClass.ClassSystem,
                 packet.MessageType,
                 packet.Payload.ToString(),
                 packet.SentTime);

@@ -13,6 +13,7 @@ using System.Configuration;
 using Ninject.Infrastructure.Language;
 using System.Drawing;
 using Lidgren.Network;
+using Velnovio.Network;
 
 namespace Velnovio.Server
 {
@@ -300,7 +301,7 @@ namespace Velnovio.Server
         /// </summary>
         private void CheckDisconnectClient(ServerMessage message, String keyName)
         {
-            if (message.MessageClass == 250 && message.MessageType == 32412)
+            if (message.MessageClass == (byte)PacketClass.ClassSystem && message.MessageType == (short)LoginServerMessages.MT_LOGIN_CLIENT_DISCONNECT)
             {
                 StateDynamicEntity client;
 
@@ -320,9 +321,9 @@ namespace Velnovio.Server
                     foreach (StateDynamicEntity clientItem in clients)
                     {
                         // Send the payload to the client
-                        ServerMessage msg = new ServerMessage((float)NetTime.Now, 250, 32413);
+                        ServerMessage msg = new ServerMessage((float)NetTime.Now, (byte)PacketClass.ClassSystem, 32413);
                         msg.TargetId = clientItem.ClientId;
-                        Velnovio.Network.ClientDisconnectInfo clientDisc = new Velnovio.Network.ClientDisconnectInfo(client.StateObjectId, client.StateObjectType);
+                        ClientDisconnectInfo clientDisc = new ClientDisconnectInfo(client.StateObjectId, client.StateObjectType);
                         msg.Payload = clientDisc;
                         _outgoingMessages.Enqueue(msg);
                     }
@@ -335,7 +336,7 @@ namespace Velnovio.Server
         {
             float networkTime = (float)NetTime.Now;
 
-            if (message.MessageClass == 250 && message.MessageType == 32408)
+            if (message.MessageClass == (byte)PacketClass.ClassSystem && message.MessageType == (short)LoginServerMessages.MT_LOGIN_CLIENT_RESPONSE_LOGIN_MESSAGE)
             {
                 // check to see if there is a handler for it
                 if (!_eventHandlerPool.ObjectExists(keyName))
@@ -344,7 +345,7 @@ namespace Velnovio.Server
                     ServerMessage msg = null;
                     // With no handler for 32408, the same type is sent back to the sender as the
                     // login-failed reply.
-                    msg = new ServerMessage(networkTime, 250, 32408);
+                    msg = new ServerMessage(networkTime, (byte)PacketClass.ClassSystem, (short)MessageTypes32.LoginFailed);
                     msg.Payload = "No login handler in application domain " + _name + ".";
                     msg.TargetId = message.SourceId;
                     AddOutgoingMessage(msg);
@@ -356,7 +357,7 @@ namespace Velnovio.Server
         {
             float networkTime = (float)NetTime.Now;
 
-            if (message.MessageClass == 250 && message.MessageType == 32424)
+            if (message.MessageClass == (byte)PacketClass.ClassSystem && message.MessageType == 32424)
             {
                 if (!_eventHandlerPool.ObjectExists(keyName))
                 {
@@ -366,7 +367,7 @@ namespace Velnovio.Server
                     if (message.ClientInfo.ApplicationDomainId == 0)
                     {
                         // Send an application domain success message
-                        msg = new ServerMessage(networkTime, 250, 32425);
+                        msg = new ServerMessage(networkTime, (byte)PacketClass.ClassSystem, (short)MessageTypes32.ApplicationDomainJoined);
                         // Payload must be a boxed short. Unboxing any other type throws
                         // InvalidCastException.
                         message.ClientInfo.ApplicationDomainId = (short)message.Payload;
@@ -374,7 +375,7 @@ namespace Velnovio.Server
                     else
                     {
                         // Send an application domain failed message indicating that this client already has an application domain associated to it
-                        msg = new ServerMessage(networkTime, 250, 32426);
+                        msg = new ServerMessage(networkTime, (byte)PacketClass.ClassSystem, (short)MessageTypes32.UnableToJoinApplication);
                         msg.Payload = "Already using application domain " + message.ClientInfo.ApplicationDomainId.ToString();
                     }
                     
@@ -392,7 +393,7 @@ namespace Velnovio.Server
                 // Disarming first keeps the timer from firing again while it is disposed.
                 if (_processTimer != null)
                 {
-                    _processTimer.Change(-1, -1);
+                    _processTimer.Change(Timeout.Infinite, Timeout.Infinite);
                     _processTimer.Dispose();
                 }
             }
@@ -406,15 +407,15 @@ namespace Velnovio.Server
             // tick loops; after Stop it is disposed already.
             if (!_stopped && _processTimer != null)
             {
-                _processTimer.Change(-1, -1);
+                _processTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 _processTimer.Dispose();
             }
 
             _stopped = false;
-            // The period is -1, so the timer fires once. The finally block in ProcessTimerProcess
+            // The period is Infinite, so the timer fires once. The finally block in ProcessTimerProcess
             // re-arms it after each tick, so ticks never overlap and the interval counts from the
             // end of the previous tick.
-            _processTimer = new System.Threading.Timer(ProcessTimerProcess, null, _processInterval, -1);
+            _processTimer = new System.Threading.Timer(ProcessTimerProcess, null, _processInterval, Timeout.Infinite);
 
         }
 
@@ -453,7 +454,7 @@ namespace Velnovio.Server
                 _timeslogged++;
 
                 // stop the statetimerprocess from calling itself
-                _processTimer.Change(-1, -1);
+                _processTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
                 // The first step is to move everything along that is in the state already....
                 RunEvents();
@@ -488,7 +489,7 @@ namespace Velnovio.Server
                 // reset the timer if we haven't been stopped.
                 lock (_timerLock)
                 {
-                    if (!_stopped && _processTimer != null) _processTimer.Change(_processInterval, -1);
+                    if (!_stopped && _processTimer != null) _processTimer.Change(_processInterval, Timeout.Infinite);
                 }
             }
         }

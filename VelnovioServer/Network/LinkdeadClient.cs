@@ -46,7 +46,7 @@ namespace Velnovio.Server.Network
         {
             if (channel == null) return;
 
-            Packet p = channel.CreatePacket(250, 32419, Lidgren.Network.NetDeliveryMethod.ReliableUnordered, true);
+            Packet p = channel.CreatePacket((byte)PacketClass.ClassSystem, (short)SystemOps.OpKeepAlive, Lidgren.Network.NetDeliveryMethod.ReliableUnordered, true);
             channel.AddPacket(p);
         }
     }
