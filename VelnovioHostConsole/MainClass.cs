@@ -16,8 +16,8 @@ namespace VelnovioHostConsole
 
             // create simulation and zone
             VelnovioServer velnovioServer = new VelnovioServer();
-            IApplicationDomain simulation = velnovioServer.AddApplicationDomain((short)1, "VelnovioDomain", SimulationStorageType.Quadtree);
-            simulation.AddZone((short)1, "Zone1", 0, 0, 5000, 5000, 10f, 10f);
+            IApplicationDomain simulation = velnovioServer.AddApplicationDomain(1, "VelnovioDomain", SimulationStorageType.Quadtree);
+            simulation.AddZone(1, "Zone1", 0, 0, 5000, 5000, 10f, 10f);
 
             // Binds to loopback only, so remote clients cannot connect.
             velnovioServer.StartServer("127.0.0.1", 11000, 11001);

@@ -3,9 +3,7 @@ using System.Threading;
 using System.Diagnostics;
 using System.Collections.Concurrent;
 using Lidgren.Network;
-using LN=Lidgren.Network;
 using Velnovio.Logging;
-using PX=Velnovio.Network;
 using Velnovio.Network;
 using Velnovio.Client.Network;
 
@@ -145,7 +143,7 @@ namespace Velnovio.PC.Client
             // Falls back to UDP only when there is no TCP channel. If both are null this throws.
             if (channel == null)
                 channel = _clientTransceiver.UdpChannel;
-            PX.Packet velnovioPacket = channel.CreatePacket((byte)PacketClass.ClassSystem, (short)VelnovioServerMessages.MT_APP_SERVER_LIST_REQUEST, NetDeliveryMethod.ReliableOrdered, false);
+            Packet velnovioPacket = channel.CreatePacket((byte)PacketClass.ClassSystem, (short)VelnovioServerMessages.MT_APP_SERVER_LIST_REQUEST, NetDeliveryMethod.ReliableOrdered, false);
             channel.AddPacket(velnovioPacket);
         }
 
@@ -159,7 +157,7 @@ namespace Velnovio.PC.Client
             INetChannel channel = _clientTransceiver.TcpChannel;
             if (channel == null)
                 channel = _clientTransceiver.UdpChannel;
-            PX.Packet velnovioPacket = channel.CreatePacket((byte)PacketClass.ClassSystem, 32424, NetDeliveryMethod.ReliableOrdered, false);
+            Packet velnovioPacket = channel.CreatePacket((byte)PacketClass.ClassSystem, 32424, NetDeliveryMethod.ReliableOrdered, false);
             velnovioPacket.Payload = applicationDomainId;
             channel.AddPacket(velnovioPacket);
         }
@@ -174,7 +172,7 @@ namespace Velnovio.PC.Client
             // away from zero. 100 gives 10 ms, 150 gives 6.67 rounded to 7. Because of the guard
             // above, a rate of 100 or less leaves the previous rate, so the interval is never
             // longer than 10 ms.
-            _packetTimerInterval = Convert.ToInt32(Math.Round(((1.0 / Convert.ToDouble(_frameRate)) * 1000.0), MidpointRounding.AwayFromZero));
+            _packetTimerInterval = Convert.ToInt32(Math.Round(((1.0 / _frameRate) * 1000.0), MidpointRounding.AwayFromZero));
 
             _host = host;
             _tcpPort = tcpPort;
@@ -240,7 +238,7 @@ namespace Velnovio.PC.Client
         }
         public void SendTCP(byte messageClass, short messageType, object payload)
         {
-            PX.Packet packet = _clientTransceiver.TcpChannel.CreatePacket(messageClass, messageType, NetDeliveryMethod.ReliableOrdered, false);
+            Packet packet = _clientTransceiver.TcpChannel.CreatePacket(messageClass, messageType, NetDeliveryMethod.ReliableOrdered, false);
             if (payload!=null)
                 packet.Payload = payload;
             _clientTransceiver.TcpChannel.AddPacket(packet);
@@ -258,7 +256,7 @@ namespace Velnovio.PC.Client
             // ordered.
             if (transportType == NetTransportType.Unreliable)
                 method = NetDeliveryMethod.Unreliable;
-            PX.Packet packet = _clientTransceiver.UdpChannel.CreatePacket(messageClass, messageType, method, false);
+            Packet packet = _clientTransceiver.UdpChannel.CreatePacket(messageClass, messageType, method, false);
 
             if (payload != null)
                 packet.Payload = payload;
@@ -298,7 +296,7 @@ namespace Velnovio.PC.Client
             long startTicks = DateTime.Now.Ticks;
 
             //Process all of the network packets that have accumulated.
-            PX.Packet packet = null; ;
+            Packet packet = null;
             // Drains everything the transceiver has buffered in one tick. Messages reach the queue
             // in arrival order.
             while (_clientTransceiver != null && (packet = _clientTransceiver.ReadPacket()) != null)
@@ -339,7 +337,7 @@ namespace Velnovio.PC.Client
                             // Login success is reported to the application under the
                             // JoinPendUDPGroup type with a text payload, not as
                             // SessionAuthenticated.
-                            ClientNetMessage message = new ClientNetMessage(packet.SourceID, packet.MessageClass, (short)(MessageTypes32.JoinPendUDPGroup), "Login succeeded", packet.SentTime);
+                            ClientNetMessage message = new ClientNetMessage(packet.SourceID, packet.MessageClass, (short)MessageTypes32.JoinPendUDPGroup, "Login succeeded", packet.SentTime);
                             AddMessageToIncomingQueue(message);
                             break;
                         case (short)MessageTypes32.SessionDisconnected:
@@ -436,7 +434,7 @@ namespace Velnovio.PC.Client
         /// <summary>
         /// Error packets are re-classed as 250 with the payload as text, so a null payload throws.
         /// </summary>
-        protected void AddExceptionMessage(PX.Packet packet)
+        protected void AddExceptionMessage(Packet packet)
         {
             ClientNetMessage message = new ClientNetMessage(
                 packet.SourceID,
@@ -447,7 +445,7 @@ namespace Velnovio.PC.Client
             _incomingMessageQueue.Enqueue(message);
         }
 
-        protected void AddPacketMessage(PX.Packet packet)
+        protected void AddPacketMessage(Packet packet)
         {
             ClientNetMessage message = new ClientNetMessage(
                 packet.SourceID,

@@ -82,7 +82,7 @@ namespace Velnovio.Server
             }
 
             // Determine the time in millisec between the code running the read and update calls
-            _processInterval = Convert.ToInt32(System.Math.Round(1.0 / Convert.ToDouble(_tickRate) * 1000, MidpointRounding.AwayFromZero));
+            _processInterval = Convert.ToInt32(System.Math.Round(1.0 / _tickRate * 1000, MidpointRounding.AwayFromZero));
 
 
             UpdateServerHandlers();
@@ -208,18 +208,14 @@ namespace Velnovio.Server
         {
             // Clearing first makes a reload replace the handler set instead of adding to it.
             _eventHandlerPool.Clear();
-            String filename;
-            Assembly assembly;
 
-            foreach (String file in Directory.GetFiles(_workingDirectory))
+            foreach (String filename in Directory.GetFiles(_workingDirectory))
             {
-                filename = file;
                 if (Path.GetExtension(filename).ToLower() == ".dll")
                 {
                     // Load failures here are not caught, so a bad .dll throws out of the
                     // constructor.
-                    assembly = Assembly.LoadFrom(filename);
-                    LoadHandlersFromAssembly(assembly);
+                    LoadHandlersFromAssembly(Assembly.LoadFrom(filename));
                 }
             }
         }
@@ -236,7 +232,7 @@ namespace Velnovio.Server
                     // Activator needs a public parameterless constructor.
                     if (type.IsPublic)
                     {
-                        if ((!type.IsAbstract))
+                        if (!type.IsAbstract)
                         {
                             if (type.GetInterface("Velnovio.Server.DataStructures.IServerEventHandler") != null)
                             {
@@ -261,7 +257,6 @@ namespace Velnovio.Server
 
         protected bool RunEventHandler(ServerMessage message)
         {
-            float networkTime = (float)NetTime.Now;
             bool hadHandler = false;
 
             // Setup a couple of key names to use for lookups
@@ -323,8 +318,7 @@ namespace Velnovio.Server
                         // Send the payload to the client
                         ServerMessage msg = new ServerMessage((float)NetTime.Now, (byte)PacketClass.ClassSystem, 32413);
                         msg.TargetId = clientItem.ClientId;
-                        ClientDisconnectInfo clientDisc = new ClientDisconnectInfo(client.StateObjectId, client.StateObjectType);
-                        msg.Payload = clientDisc;
+                        msg.Payload = new ClientDisconnectInfo(client.StateObjectId, client.StateObjectType);
                         _outgoingMessages.Enqueue(msg);
                     }
 
@@ -341,11 +335,9 @@ namespace Velnovio.Server
                 // check to see if there is a handler for it
                 if (!_eventHandlerPool.ObjectExists(keyName))
                 {
-                    // Send a login failed message
-                    ServerMessage msg = null;
-                    // With no handler for 32408, the same type is sent back to the sender as the
-                    // login-failed reply.
-                    msg = new ServerMessage(networkTime, (byte)PacketClass.ClassSystem, (short)MessageTypes32.LoginFailed);
+                    // Send a login failed message. With no handler for 32408, the same type is sent
+                    // back to the sender as the login-failed reply.
+                    ServerMessage msg = new ServerMessage(networkTime, (byte)PacketClass.ClassSystem, (short)MessageTypes32.LoginFailed);
                     msg.Payload = "No login handler in application domain " + _name + ".";
                     msg.TargetId = message.SourceId;
                     AddOutgoingMessage(msg);

@@ -144,7 +144,7 @@ namespace Velnovio.Server
             }
 
             // calculate the timer interval; this determines how quick responses to incoming packets will be processed
-            _packetTimerInterval = Convert.ToInt32(System.Math.Round((1.0 / (double)_frameRate) * 1000.0, MidpointRounding.AwayFromZero));
+            _packetTimerInterval = Convert.ToInt32(System.Math.Round((1.0 / _frameRate) * 1000.0, MidpointRounding.AwayFromZero));
 
             _serverTransceiver = _serverTransceiverFactory.CreateServerTransceiver(ServerName);
 
@@ -300,9 +300,9 @@ namespace Velnovio.Server
                                 && incomingPacket.MessageType != (short)LoginServerMessages.MT_LOGIN_SERVER_INFO_REQUEST_SERVER_BUSY))
                         {
                             Packet responsePacket = channel.CreatePacket((byte)LoginServerMessages.MC_LOGIN_LOGIN, (short)LoginServerMessages.MT_LOGIN_CLIENT_ERROR_RESPONSE, NetDeliveryMethod.ReliableUnordered, false);
-                            responsePacket.Payload = "The client cannot make this request because it is not logged in.";
+                            responsePacket.Payload = ErrorMessageConstants.MustBeLoggedIn;
                             channel.AddPacket(responsePacket);
-                            _logger.Warn(channel.ToString() + " The client cannot make this request because it is not logged in.");
+                            _logger.Warn(channel.ToString() + " " + ErrorMessageConstants.MustBeLoggedIn);
                         }
                         else if ((incomingPacket.MessageClass == (byte)LoginServerMessages.MC_LOGIN_LOGIN && incomingPacket.MessageType == (short)VelnovioServerMessages.MT_APP_SERVER_LIST_REQUEST))
                         {
@@ -355,7 +355,7 @@ namespace Velnovio.Server
                     newServerMessage = (appDomain as ApplicationDomain).GetOutgoingMessage();
                     while (newServerMessage != null)
                     {
-                        ChannelListKey channelListKey = new ChannelListKey((int)newServerMessage.TargetId, newServerMessage.UseUdp);
+                        ChannelListKey channelListKey = new ChannelListKey(newServerMessage.TargetId, newServerMessage.UseUdp);
                         INetChannel channel = GetChannel(channelListKey, channels);
 
                         // if channel is not null
@@ -445,7 +445,7 @@ namespace Velnovio.Server
 
         private bool CheckLogin(Packet loginPacket)
         {
-            INetChannel channel = _serverTransceiver.GetChannel((int)loginPacket.SourceID, loginPacket.IsUDP);
+            INetChannel channel = _serverTransceiver.GetChannel(loginPacket.SourceID, loginPacket.IsUDP);
             string errorMessage = string.Empty;
             string clientName = (string)loginPacket.Payload;
 
@@ -492,7 +492,7 @@ namespace Velnovio.Server
 
         private bool CheckLoginResponse(Packet loginResponsePacket)
         {
-            INetChannel channel = _serverTransceiver.GetChannel((int)loginResponsePacket.SourceID, loginResponsePacket.IsUDP);
+            INetChannel channel = _serverTransceiver.GetChannel(loginResponsePacket.SourceID, loginResponsePacket.IsUDP);
             string errorMessage = string.Empty;
 
             if (channel == null)

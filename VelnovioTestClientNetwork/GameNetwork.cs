@@ -16,7 +16,7 @@ namespace VelnovioTest.Client.Network
         /// </summary>
         public void SendCharacterListRequest()
         {
-            SendTCP(true, (short) 0, null);
+            SendTCP(true, 0, null);
         }
     }
 }

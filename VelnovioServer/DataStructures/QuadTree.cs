@@ -119,7 +119,6 @@ namespace Velnovio.Server.DataStructures
             size.ResetToOrigin();
             size.Rotate(heading);
 
-            Vector2F center = size.Center;
             Ray2F line = new Ray2F(origin, heading);
             float halfHeight = size.Height / 2;
             float subHeight = size.Height;
@@ -251,7 +250,7 @@ namespace Velnovio.Server.DataStructures
             }
 
             float dx = x2 - x1;
-            float dy = (float)System.Math.Abs(y2 - y1);
+            float dy = System.Math.Abs(y2 - y1);
 
             float error = 0;
 

@@ -163,12 +163,10 @@ namespace Velnovio.Server.DataStructures {
 		internal void Insert(StateObject item) {
 			if (item.Components.Count > 0) {
 				for (int i = 0; i < item.Components.Count; i++) {
-					StateObjectRetain x = new StateObjectRetain(item, i);
-					Insert(x);
+					Insert(new StateObjectRetain(item, i));
 				}
 			} else {
-				StateObjectRetain temp = new StateObjectRetain(item);
-				Insert(temp);
+				Insert(new StateObjectRetain(item));
 			}
 		}
 
@@ -207,9 +205,7 @@ namespace Velnovio.Server.DataStructures {
 						addToNewNode.Add(item);
 
 					lock (_gameObjectSync) {
-						foreach (StateObjectRetain s in _gameObjects.Values) {
-							StateObjectRetain go = s as StateObjectRetain;
-
+						foreach (StateObjectRetain go in _gameObjects.Values) {
 							bool addNewLeaf = AddItemToChildNode(go);
 
 							if (!addNewLeaf) {
@@ -240,12 +236,10 @@ namespace Velnovio.Server.DataStructures {
 		internal void Delete(StateObject item) {
 			if (item.Components.Count > 0) {
 				for (int i = 0; i < item.Components.Count; i++) {
-					StateObjectRetain x = new StateObjectRetain(item, i);
-					Delete(x);
+					Delete(new StateObjectRetain(item, i));
 				}
 			} else {
-				StateObjectRetain temp = new StateObjectRetain(item);
-				Delete(temp);
+				Delete(new StateObjectRetain(item));
 			}
 		}
 		internal void Delete(StateObjectRetain item) {
@@ -456,8 +450,8 @@ namespace Velnovio.Server.DataStructures {
 
 			// The four children are quadrants of half width and half height; with origin (0,0) and
 			// size 100 by 100, they sit at (0,0), (0,50), (50,0) and (50,50).
-			float subWidth = (float)(_boundaries.Width / 2);
-			float subHeight = (float)(_boundaries.Height / 2);
+			float subWidth = _boundaries.Width / 2;
+			float subHeight = _boundaries.Height / 2;
 
 			// normal
 			lock (_subNodesSync) {

@@ -118,8 +118,7 @@ namespace Velnovio.Server.DataStructures
         public QuadTree AddQuadTree(float x, float y, float width, float height, string name, int Id,
             float minNodeWidth = 10f, float minNodeHeight = 10f)
         {
-            RectangleF tmp = new RectangleF(x, y, width, height);
-            QuadTree tree = new QuadTree(tmp, minNodeWidth, minNodeHeight);
+            QuadTree tree = new QuadTree(new RectangleF(x, y, width, height), minNodeWidth, minNodeHeight);
             _quadTrees.Add(name, tree);
             _quadTreeIDList.Add(Id, name);
 
@@ -156,7 +155,7 @@ namespace Velnovio.Server.DataStructures
         /// </summary>
         public void AddStateObject(StateObject stateObject)
         {
-            QuadTree tmpQTree = GetTree((int)stateObject.CurrentZoneId);
+            QuadTree tmpQTree = GetTree(stateObject.CurrentZoneId);
             // A missing tree is refused before the object is listed.
             if (tmpQTree == null)
             {
@@ -199,7 +198,7 @@ namespace Velnovio.Server.DataStructures
                 }
             }
 
-            QuadTree tmpQTree = GetTree((int)stateObject.CurrentZoneId);
+            QuadTree tmpQTree = GetTree(stateObject.CurrentZoneId);
             if (tmpQTree != null)
             {
                 tmpQTree.Delete(stateObject);
@@ -246,7 +245,7 @@ namespace Velnovio.Server.DataStructures
             StateObject changedObject = GetStateObject(Id, stateObjectType);
             // Indexes the maps directly, so an unknown zone throws a KeyNotFoundException rather
             // than returning null like GetTree.
-            QuadTree tmpQTree = _quadTrees[_quadTreeIDList[(int)changedObject.CurrentZoneId]];
+            QuadTree tmpQTree = _quadTrees[_quadTreeIDList[changedObject.CurrentZoneId]];
 
             Vector3F tmpCenter = new Vector3F(xPos, yPos, 0f);
             changedObject.CurrentPosition = tmpCenter;
@@ -305,9 +304,7 @@ namespace Velnovio.Server.DataStructures
         public List<StateObject> GetAllStateObjects(int treeId)
         {
             QuadTree tmpQTree = GetTree(treeId);
-            List<StateObject> tmpStateObjects = tmpQTree.QueryAllObjects();
-
-            return tmpStateObjects;
+            return tmpQTree.QueryAllObjects();
         }
     }
 

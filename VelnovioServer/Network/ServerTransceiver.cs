@@ -126,7 +126,7 @@ namespace Velnovio.Server.Network
             if (frameRate > 0) _frameRate = frameRate;
             // Interval is the frame length in milliseconds, rounded half away from zero; with the
             // default 300 frames this is 1000/300 = 3.33, so 3 ms.
-            _packetTimerInterval = Convert.ToInt32(System.Math.Round(((1D / Convert.ToDouble(_frameRate)) * 1000D), MidpointRounding.AwayFromZero));
+            _packetTimerInterval = Convert.ToInt32(System.Math.Round(((1D / _frameRate) * 1000D), MidpointRounding.AwayFromZero));
 
             // The check comes after the frame rate is stored but before anything is connected, so
             // a missing name leaves both servers stopped.
@@ -156,7 +156,7 @@ namespace Velnovio.Server.Network
         public void StartUdp(string serverIp, int port, int timeout, int frameRate)
         {
             if (frameRate > 0) _frameRate = frameRate;
-            _packetTimerInterval = Convert.ToInt32(System.Math.Round(((1D / Convert.ToDouble(_frameRate)) * 1000D), MidpointRounding.AwayFromZero));
+            _packetTimerInterval = Convert.ToInt32(System.Math.Round(((1D / _frameRate) * 1000D), MidpointRounding.AwayFromZero));
 
             if (string.IsNullOrWhiteSpace(_serverName))
                 throw new Exception("ServerName was not set in Server Transceiver.  ServerName is required for this object.");
@@ -387,7 +387,7 @@ namespace Velnovio.Server.Network
         public ReadOnlyCollection<StatisticGroup> GetStatistics()
         {
             List<StatisticGroup> groups = new List<StatisticGroup>();
-            StatisticGroup group = new StatisticGroup("Server Transceiver", (short)2);
+            StatisticGroup group = new StatisticGroup("Server Transceiver", 2);
 
             group.AddStatistic("Server Name", _serverName);
             group.AddStatistic("ByPassing Login", _bypassLogin ? "True" : "False");
@@ -432,8 +432,7 @@ namespace Velnovio.Server.Network
             group.AddStatistic("UDP Connection State", _udpServer.IsConnected == false ? "None" : _udpServer.Status.ToString());
             group.AddStatistic("UDP Server IP", _udpIpAddress);
             group.AddStatistic("UDP Server Port", _udpPort.ToString());
-            Lidgren.Network.NetPeerStatistics udpStats = null;
-            udpStats = _udpServer.Statistics;
+            Lidgren.Network.NetPeerStatistics udpStats = _udpServer.Statistics;
             group.AddStatistic("UDP Packets Received", udpStats == null ? "0" : udpStats.ReceivedMessages.ToString());
             group.AddStatistic("UDP Outgoing Messages in Queue", _udpServer.MessageQueueCount.ToString());
             groups.Add(group);
@@ -517,7 +516,7 @@ namespace Velnovio.Server.Network
                     // If a client dies these can block for several seconds causing 
                     // the server to go unresponsive.  Use a task thread for sending messages
                     // so the receive process doesn't get blocked. 
-                    System.Threading.Tasks.Task t = new Task(() => SendMessages());
+                    Task t = new Task(() => SendMessages());
                     t.Start();
                 }
             }
@@ -742,12 +741,12 @@ namespace Velnovio.Server.Network
         private bool CheckPacket(Packet packet, string sender)
         {
             if (packet.SourceID == 0 && (packet.MessageClass == (byte)PacketClass.ClassApplication || 
-                (packet.MessageClass == (byte)PacketClass.ClassSystem && (packet.MessageType != (byte)SystemOps.OpTokenRequest && 
-                packet.MessageType != (byte)SystemOps.OpLoginParams))))
+                (packet.MessageClass == (byte)PacketClass.ClassSystem && (packet.MessageType != (short)SystemOps.OpTokenRequest && 
+                packet.MessageType != (short)SystemOps.OpLoginParams))))
             {
                 // reject this packet as it should have been filtered by earlier code
                 string msg = string.Format("Client does not have a session id! Client info: ip = {0},  code = {1:x2}",
-                                                    sender.ToString(), packet.MessageType);
+                                                    sender, packet.MessageType);
                 _logger.Error(msg);
                 return false;
             }
@@ -767,8 +766,7 @@ namespace Velnovio.Server.Network
             float now = (float)Lidgren.Network.NetTime.Now;
             channel.Token = NetworkUtility.GenerateRandomSaltString(8);
 
-            Packet noSalt = null;
-            noSalt = new Packet("", (byte)PacketClass.ClassSystem,
+            Packet noSalt = new Packet("", (byte)PacketClass.ClassSystem,
                       (short)SystemOps.OpTokenResponse, now,
                       Lidgren.Network.NetDeliveryMethod.ReliableUnordered);
 
@@ -1124,12 +1122,7 @@ namespace Velnovio.Server.Network
 
         private int GetNewSessionID()
         {
-            int id = 0;
-
-            if (id == 0)
-                id = NetworkUtility.GetSessionId();
-
-            return id;
+            return NetworkUtility.GetSessionId();
         }
 
         #endregion Support Methods

@@ -12,17 +12,10 @@ namespace Velnovio.Server.Network
         /// </summary>
         public IServerTransceiver CreateServerTransceiver(string serverName)
         {
-            try
-            {
-                StandardKernel kernel = new StandardKernel(new NetworkModule(), new LoggerModule(), new ServerNetworkModule());
-                IServerTransceiver transceiver = kernel.Get<IServerTransceiver>();
-                (transceiver as ServerTransceiver).ServerName = serverName;
-                return transceiver;
-            }
-            catch (Exception)
-            {
-                throw;
-            }
+            StandardKernel kernel = new StandardKernel(new NetworkModule(), new LoggerModule(), new ServerNetworkModule());
+            IServerTransceiver transceiver = kernel.Get<IServerTransceiver>();
+            (transceiver as ServerTransceiver).ServerName = serverName;
+            return transceiver;
         }
     }
 }
