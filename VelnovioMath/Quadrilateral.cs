@@ -49,7 +49,7 @@ namespace Velnovio.Math
         {
             get
             {
-                Vector2F intersectVector = Vector2F.Zero;
+                Vector2F intersectVector;
                 LinesIntersect(_topLeft, _bottomRight, _topRight, _bottomLeft, out intersectVector);
 
                 return intersectVector;
@@ -289,7 +289,7 @@ namespace Velnovio.Math
         /// </summary>
         private void OrientateVectors()
         {
-            Vector2F temp = Vector2F.Zero;
+            Vector2F temp;
 
             if (_topLeft.Y < _bottomLeft.Y)
             {
@@ -352,7 +352,7 @@ namespace Velnovio.Math
         /// <returns>True when the line intersects</returns>
         private bool CheckLineIntersect(Vector2F start1, Vector2F end1)
         {
-            Vector2F intersectVector = Vector2F.Zero;
+            Vector2F intersectVector;
 
             if (LinesIntersect(start1, end1, _topLeft, _topRight, out intersectVector) ||
                     LinesIntersect(start1, end1, _topLeft, _bottomLeft, out intersectVector) ||
@@ -394,12 +394,9 @@ namespace Velnovio.Math
                   position2 < 0.0f || position2 > 1.0f)
                 return false;
 
-            PointF interceptVector = new PointF();
             // The intersection comes from the first segment's parameter position1.
-            interceptVector.X = start1.X + position1 * (end1.X - start1.X);
-            interceptVector.Y = start1.Y + position1 * (end1.Y - start1.Y);
-
-            intersectVector = new Vector2F(interceptVector.X, interceptVector.Y);
+            intersectVector = new Vector2F(start1.X + position1 * (end1.X - start1.X),
+                start1.Y + position1 * (end1.Y - start1.Y));
 
             return true;
         }
